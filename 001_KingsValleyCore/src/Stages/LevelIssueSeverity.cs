@@ -1,0 +1,10 @@
+namespace KingsValley.Core.Stages;
+
+/// <summary>
+/// Error compares greater than Warning.
+/// </summary>
+public enum LevelIssueSeverity
+{
+    Warning,
+    Error
+}
