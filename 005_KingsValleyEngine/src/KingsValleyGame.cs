@@ -421,7 +421,7 @@ namespace KingsValley.Engine {
             }
             /* Com uma fase aberta a partir do editor, Esc/F5 voltam ao editor. */
             if (Scene is GameScene && GameNavigation.StageOverride != null &&
-                (Input.IsKeyPressed(Keys.Escape) || Input.IsKeyPressed(Keys.F5))) {
+                (Nez.Input.IsKeyPressed(Keys.Escape) || Nez.Input.IsKeyPressed(Keys.F5))) {
                 GameNavigation.StageOverride = null;
                 SystemMenu.Close();
                 GameNavigation.GoTo(GameSceneId.Editor);
@@ -451,9 +451,9 @@ namespace KingsValley.Engine {
             }
 
             // F11: alterna a arte externa (debug).
-            if (Input.IsKeyPressed(Keys.F11)) GfxVariant.Toggle();
+            if (Nez.Input.IsKeyPressed(Keys.F11)) GfxVariant.Toggle();
             // F12: abre o assistente de extração do áudio (para teste/ajuste da tela).
-            if (Input.IsKeyPressed(Keys.F12)) {
+            if (Nez.Input.IsKeyPressed(Keys.F12)) {
                 System.Console.WriteLine("[Debug] F12 shortcut -> extraction screen (ROM)");
                 // Opens the setup screen with no notice, from any scene.
                 Nez.Core.Scene = new FirstRunScene();   // sem arquivo

@@ -9,6 +9,8 @@ namespace KingsValley.Core.Gameplay;
 /// </summary>
 public sealed class RoomMap
 {
+    public const int Rows = 24, Cols = 32;
+
     private readonly TerrainKind[] _cells;
 
     // LD18B rock cells overlay the terrain; when present they are solid to

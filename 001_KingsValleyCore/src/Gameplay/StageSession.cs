@@ -3071,9 +3071,9 @@ public sealed class StageSession
                 && Math.Abs(p.X - m.Position.X) <= 24
             )
             {
-                int dir = st.PushRight ? 1 : -1;
-                p.Facing = dir < 0 ? Facing.Left : Facing.Right;
-                p.X += dir * 2;
+                int push = st.PushRight ? 1 : -1;
+                p.Facing = push < 0 ? Facing.Left : Facing.Right;
+                p.X += push * 2;
                 p.AnimPhase = (p.AnimPhase + 1) & 3;
                 p.Pose = PlayerPoses.Walk(p.Facing, p.AnimPhase);
                 return;

@@ -28,8 +28,8 @@ public sealed class StageDocument
         Ladders = stage.Ladders.ToList();
         GoldenLadders = stage.GoldenLadders.ToList();
         // Room numbers are clamped to 1..RoomCount, so that Cells(room) lookups stay in range.
-        var start = stage.PlayerStart; start.Room = Math.Clamp(stage.PlayerStart.Room,1,_rooms.Count); PlayerStart = start;
-        var exit = stage.ExitDoor with {}; var position = stage.ExitDoor.Position; position.Room = Math.Clamp(stage.ExitDoor.Position.Room,1,_rooms.Count); exit.Position=position; ExitDoor=exit;
+        PlayerStart = stage.PlayerStart with { Room = Math.Clamp(stage.PlayerStart.Room,1,_rooms.Count) };
+        ExitDoor = stage.ExitDoor with { Position = stage.ExitDoor.Position with { Room = Math.Clamp(stage.ExitDoor.Position.Room,1,_rooms.Count) } };
         SoulStones = stage.SoulStones.ToList(); Items = stage.Items.ToList(); Coffins = stage.Coffins.ToList(); Mechanisms = stage.Mechanisms.ToList();
     }
     public static StageDocument From(StageDefinition stage) => new(stage);

@@ -66,7 +66,7 @@ public partial class EditorScene : SceneBase
             }
         void ComposeWorld()
         {
-            var device = Core.GraphicsDevice;
+            var device = Nez.Core.GraphicsDevice;
             device.SetRenderTarget(_worldCanvas);
             device.Clear(new Color(7, 12, 21));
             // Point sampling keeps scaled pixel art sharp instead of blurred.

@@ -129,7 +129,7 @@ public partial class EditorScene : SceneBase
         {
             using var buildTiming = EditorPerformanceLog.Measure(
                 "room.assemble_upload", $"stage={_doc.Number} room={roomId} pyramid={Pyramid}");
-            _bgBuilder ??= new RoomBackgroundBuilder(Core.GraphicsDevice);
+            _bgBuilder ??= new RoomBackgroundBuilder(Nez.Core.GraphicsDevice);
 
             // The builder is created even for an out-of-range id. Such an id leaves any cached
             // texture untouched.
@@ -478,8 +478,8 @@ public partial class EditorScene : SceneBase
                 {
                     // Window client size and back-buffer size can differ, so both are passed to
                     // map the mouse into UI space.
-                    var c = Core.Instance.Window.ClientBounds;
-                    var p = Core.GraphicsDevice.PresentationParameters;
+                    var c = Nez.Core.Instance.Window.ClientBounds;
+                    var p = Nez.Core.GraphicsDevice.PresentationParameters;
                     return EditorWorkspaceLayout.ToUiPoint(_mouse.Position, new Point(c.Width, c.Height),
                         new Point(p.BackBufferWidth, p.BackBufferHeight));
                 }

@@ -297,7 +297,7 @@ namespace KingsValley.Engine.Scenes
                 // not the default choice.
                 if (_isExtracting)
                 {
-                    if (Input.IsKeyPressed(Keys.Escape))
+                    if (Nez.Input.IsKeyPressed(Keys.Escape))
                     {
                         ShowDialog("STOP EXTRACTION?",
                             "The current attempt will stop. Any previous complete extraction is kept.",
@@ -313,46 +313,46 @@ namespace KingsValley.Engine.Scenes
                 }
 
                 // Shortcuts return immediately, so at most one action runs per frame.
-                if (Input.IsKeyPressed(Keys.S))
+                if (Nez.Input.IsKeyPressed(Keys.S))
                 {
                     ActionSelectRom();
                     return;
                 }
-                if (Input.IsKeyPressed(Keys.H))
+                if (Nez.Input.IsKeyPressed(Keys.H))
                 {
                     ShowRomGuide(0);
                     return;
                 }
-                if (Input.IsKeyPressed(Keys.O))
+                if (Nez.Input.IsKeyPressed(Keys.O))
                 {
                     ActionOpenFolder();
                     return;
                 }
-                if (Input.IsKeyPressed(Keys.R))
+                if (Nez.Input.IsKeyPressed(Keys.R))
                 {
                     ActionRefresh();
                     return;
                 }
-                if (Input.IsKeyPressed(Keys.Delete) || Input.IsKeyPressed(Keys.Back))
+                if (Nez.Input.IsKeyPressed(Keys.Delete) || Nez.Input.IsKeyPressed(Keys.Back))
                 {
                     ActionPurge();
                     return;
                 }
-                if (Input.IsKeyPressed(Keys.P) && _canPlay)
+                if (Nez.Input.IsKeyPressed(Keys.P) && _canPlay)
                 {
                     LaunchGame();
                     return;
                 }
 
-                bool inputUp = Input.IsKeyPressed(Keys.Up);
-                bool inputDown = Input.IsKeyPressed(Keys.Down);
-                bool inputLeft = Input.IsKeyPressed(Keys.Left);
-                bool inputRight = Input.IsKeyPressed(Keys.Right);
-                bool inputConfirm = Input.IsKeyPressed(Keys.Enter) || Input.IsKeyPressed(Keys.Space);
+                bool inputUp = Nez.Input.IsKeyPressed(Keys.Up);
+                bool inputDown = Nez.Input.IsKeyPressed(Keys.Down);
+                bool inputLeft = Nez.Input.IsKeyPressed(Keys.Left);
+                bool inputRight = Nez.Input.IsKeyPressed(Keys.Right);
+                bool inputConfirm = Nez.Input.IsKeyPressed(Keys.Enter) || Nez.Input.IsKeyPressed(Keys.Space);
 
                 // All connected pads are merged. The first pad pressing X, Y, Start or B acts at
                 // once and ends the frame.
-                foreach (var gp in Input.GamePads)
+                foreach (var gp in Nez.Input.GamePads)
                 {
                     if (gp.IsConnected())
                     {
@@ -391,13 +391,13 @@ namespace KingsValley.Engine.Scenes
                 if (inputLeft) NavigateHorizontal(-1);
                 if (inputRight) NavigateHorizontal(1);
 
-                Vector2 mouseDesign = DesignViewport.ToDesign(Input.MousePosition);
+                Vector2 mouseDesign = DesignViewport.ToDesign(Nez.Input.MousePosition);
                 // Only moves over 1 design pixel count (squared distance above 1.0). This stops a
                 // resting mouse from stealing keyboard focus every frame.
                 bool mouseMove = Vector2.DistanceSquared(mouseDesign, _lastMouse) > 1.0f;
                 _lastMouse = mouseDesign;
 
-                if (mouseMove || Input.LeftMouseButtonPressed)
+                if (mouseMove || Nez.Input.LeftMouseButtonPressed)
                 {
                     HandleMouse(mouseDesign);
                 }
@@ -580,7 +580,7 @@ namespace KingsValley.Engine.Scenes
                 int x = (int)mouse.X;
                 int y = (int)mouse.Y;
 
-                if (FirstRunLayout.Footer.Contains(x, y) && Input.LeftMouseButtonPressed)
+                if (FirstRunLayout.Footer.Contains(x, y) && Nez.Input.LeftMouseButtonPressed)
                 {
                     ShowRomGuide(0);
                     return;
@@ -595,7 +595,7 @@ namespace KingsValley.Engine.Scenes
                     {
                         _focus = FocusArea.Buttons;
                         _selectedButton = i;
-                        if (Input.LeftMouseButtonPressed)
+                        if (Nez.Input.LeftMouseButtonPressed)
                         {
                             ActivateButton(i);
                         }
@@ -614,7 +614,7 @@ namespace KingsValley.Engine.Scenes
                         int i = _firstVisibleRom + vi;
                         _focus = FocusArea.RomList;
                         _selectedRom = i;
-                        if (Input.LeftMouseButtonPressed)
+                        if (Nez.Input.LeftMouseButtonPressed)
                         {
                             SetNotice("SELECTED. CHOOSE EXTRACT SELECTED TO CONTINUE.", 4f);
                         }
@@ -1167,9 +1167,9 @@ namespace KingsValley.Engine.Scenes
             private void UpdateDialog()
             {
                 if (_dialog is null) return;
-                bool confirm = Input.IsKeyPressed(Keys.Enter) || Input.IsKeyPressed(Keys.Space);
-                bool cancel = Input.IsKeyPressed(Keys.Escape);
-                bool toggle = Input.IsKeyPressed(Keys.Left) || Input.IsKeyPressed(Keys.Right) || Input.IsKeyPressed(Keys.Tab);
+                bool confirm = Nez.Input.IsKeyPressed(Keys.Enter) || Nez.Input.IsKeyPressed(Keys.Space);
+                bool cancel = Nez.Input.IsKeyPressed(Keys.Escape);
+                bool toggle = Nez.Input.IsKeyPressed(Keys.Left) || Nez.Input.IsKeyPressed(Keys.Right) || Nez.Input.IsKeyPressed(Keys.Tab);
                 foreach (var gp in Nez.Input.GamePads)
                 {
                     if (!gp.IsConnected()) continue;
@@ -1184,9 +1184,9 @@ namespace KingsValley.Engine.Scenes
                 }
                 // Toggling needs a second button. Single-button dialogs keep the primary selected.
                 if (toggle && _dialog.Secondary is not null) _dialogPrimary = !_dialogPrimary;
-                if (Input.LeftMouseButtonPressed)
+                if (Nez.Input.LeftMouseButtonPressed)
                 {
-                    var design = DesignViewport.ToDesign(Input.MousePosition);
+                    var design = DesignViewport.ToDesign(Nez.Input.MousePosition);
                     // The primary rectangle is tested even for single-button dialogs. The
                     // secondary one is tested only when it exists.
                     if (FirstRunLayout.DialogPrimary.Contains((int)design.X, (int)design.Y))
@@ -1305,6 +1305,17 @@ namespace KingsValley.Engine.Scenes
             {
                 Buttons,
                 RomList
+            }
+
+            /// <summary>The setup buttons, in the order of FirstRunLayout.ButtonLabels.</summary>
+            private enum SetupAction
+            {
+                Browse,
+                Folder,
+                Refresh,
+                Extract,
+                Play,
+                Quit
             }
         }
     }
