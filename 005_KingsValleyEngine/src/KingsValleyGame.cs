@@ -345,7 +345,7 @@ namespace KingsValley.Engine {
                     Nez.Core.Scene = new CampaignSelectionScene();
                     break;
                 case "contest":
-                    Nez.Core.Scene = new CampaignSelectionScene(contestMode: true);
+                    Nez.Core.Scene = new CampaignSelectionScene(stages: true);
                     break;
                 case "menu":
                     GameNavigation.GoTo(GameSceneId.MainMenu);
@@ -367,11 +367,11 @@ namespace KingsValley.Engine {
                     break;
                 case "worldmap":
                     GameNavigation.GoToWorldMap(KingsValley.Core.Gameplay.GameRun.New(
-                        0, 1, 0, contestMode: false, audioOn: false, gameVariant: "original"));
+                        0, 1, 0, invincible: false, continueEnabled: false, campaignId: "original"));
                     break;
                 case "intro":
                     GameNavigation.GoToIntro(KingsValley.Core.Gameplay.GameRun.New(
-                        0, 1, 0, contestMode: false, audioOn: false, gameVariant: "original"));
+                        0, 1, 0, invincible: false, continueEnabled: false, campaignId: "original"));
                     break;
                 case "puzzle":
                     GameNavigation.GoTo(GameSceneId.Puzzle);
@@ -381,7 +381,7 @@ namespace KingsValley.Engine {
                     break;
                 case "gameover":
                     GameNavigation.GoToGameOver(KingsValley.Core.Gameplay.GameRun.New(
-                        12345, 3, 0, contestMode: false, audioOn: true, gameVariant: "original"));
+                        12345, 3, 0, invincible: false, continueEnabled: true, campaignId: "original"));
                     break;
                 case "soundtest":
                     GameNavigation.GoTo(GameSceneId.SoundTest);
@@ -390,7 +390,7 @@ namespace KingsValley.Engine {
                     // A missing or invalid KINGSVALLEY_PYRAMID gives pyramid 1.
                     var pyr = int.TryParse(System.Environment.GetEnvironmentVariable("KINGSVALLEY_PYRAMID"), out var p) ? p : 1;
                     GameNavigation.GoToEnding(KingsValley.Core.Gameplay.GameRun.New(
-                        0, 1, 0, contestMode: false, audioOn: false, gameVariant: "original"), pyr);
+                        0, 1, 0, invincible: false, continueEnabled: false, campaignId: "original"), pyr);
                     break;
                 default:
                     // Abertura pela cena de splash.

@@ -18,7 +18,9 @@ public enum NavAction
     Walk,
     Climb,
     Fall,
-    Jump
+    Jump,
+    GoThrough,
+    ExitElevator
 }
 
 /// <summary>

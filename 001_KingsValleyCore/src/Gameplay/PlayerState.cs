@@ -9,7 +9,13 @@ public enum PlayerState
     Digging,
     Throwing,
     Dying,
-    Exiting
+    Exiting,
+    Lasered,
+    RevolvingDoorLift,
+    RevolvingDoorSpin,
+    RevolvingDoorDrop,
+    RevolvingDoorLand,
+    VerticalElevator
 }
 
 /// <summary>

@@ -8,7 +8,8 @@ public enum TerrainKind : byte
     Empty,
     Ladder,
     Soft,
-    Wall
+    Wall,
+    Marker
 }
 
 /// <summary>

@@ -1,5 +1,4 @@
 using System.IO;
-using KingsValley.Core.Cartridges;
 
 namespace KingsValley.Engine.Assets;
 

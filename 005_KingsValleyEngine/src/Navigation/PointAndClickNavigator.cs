@@ -236,7 +236,7 @@ public sealed class PointAndClickNavigator
                 // direction.
                 if (waypoint.Action == NavAction.GoThrough)
                 {
-                    if (player.Facing == Direction.Left)
+                    if (player.Facing == Facing.Left)
                     {
                         left = true;
                     }

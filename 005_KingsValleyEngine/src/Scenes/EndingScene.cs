@@ -139,7 +139,7 @@ public class EndingScene : SceneBase
             if (skip || _time >= PageSeconds)
             {
                 GameNavigation.GoTo(_pyramid == 1
-                    ? GameSceneId.SoundTest : GameSceneId.PuzzleGame);
+                    ? GameSceneId.SoundTest : GameSceneId.Puzzle);
             }
         }
 

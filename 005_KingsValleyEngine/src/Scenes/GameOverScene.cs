@@ -1,3 +1,4 @@
+using KingsValley.Core.Common;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Nez;
@@ -45,7 +46,7 @@ public class GameOverScene : SceneBase
             _run = run;
         }
 
-        public override RectangleF Bounds => new(0, 0, GameCanvas.Width, GameCanvas.Height);
+        public override RectangleF Bounds => new(0, 0, GameConstants.DesignWidth, GameConstants.DesignHeight);
 
         public void Update()
         {
@@ -67,7 +68,7 @@ public class GameOverScene : SceneBase
                     // started.
                     _continueChosen = true;
                     GameAudio.PlayConfirm();
-                    GameNavigation.GoToGame(RomContent.NewRun(_run.HiScore, _run.Stage, 1, _run.Invincible, continueMode: true));
+                    GameNavigation.GoToGame(RomContent.NewRun(_run.HiScore, _run.Stage, 1, _run.Invincible, continueEnabled: true));
                 }
                 else
                 {
@@ -96,7 +97,7 @@ public class GameOverScene : SceneBase
 
         public override void Render(Batcher batcher, Camera camera)
         {
-            MsxScreen.Fill(batcher, new Rectangle(0, 0, GameCanvas.Width, GameCanvas.Height), Color.Black);
+            MsxScreen.Fill(batcher, new Rectangle(0, 0, GameConstants.DesignWidth, GameConstants.DesignHeight), Color.Black);
             MsxScreen.Text(batcher, "GAME  OVER", 88, 88, Color.White);
             if (_run.ContinueEnabled) MsxScreen.Text(batcher, "F5  CONTINUE", 80, 104, Color.Gold);
             // D6 zero-pads to six digits, e.g. 4250 shows as 004250; larger values print wider.
@@ -105,7 +106,7 @@ public class GameOverScene : SceneBase
             var prompt = _run.ContinueEnabled ? "F5/SPACE: CONTINUE  ESC: MENU" : "SPACE/ESC: MENU";
             // Centres the prompt assuming 8 px per character, e.g. "SPACE/ESC: MENU" is 15 chars,
             // so 120 px wide.
-            MsxScreen.Text(batcher, prompt, (GameCanvas.Width - prompt.Length * 8) / 2f, 196, Color.Gray);
+            MsxScreen.Text(batcher, prompt, (GameConstants.DesignWidth - prompt.Length * 8) / 2f, 196, Color.Gray);
         }
     }
 }

@@ -213,11 +213,11 @@ public class GameScene : SceneBase
         // Cheat words are checked before normal password decoding.
         if (string.Equals(password, "FESTIVAL", StringComparison.OrdinalIgnoreCase))
         {
-            return GameRun.Cheat(carriedHi, festivalActive: true, invincible: false, RomContent.CampaignId);
+            return GameRun.Cheat(carriedHi, invincible: true, continueEnabled: false, RomContent.CampaignId);
         }
         if (string.Equals(password, "TRYAGAIN", StringComparison.OrdinalIgnoreCase))
         {
-            return GameRun.Cheat(carriedHi, festivalActive: false, invincible: true, RomContent.CampaignId);
+            return GameRun.Cheat(carriedHi, invincible: false, continueEnabled: true, RomContent.CampaignId);
         }
         if (password != null
             && StagePassword.TryDecode(password, out int stage, out int score))
@@ -316,7 +316,7 @@ public class GameScene : SceneBase
         _phaseTicks = 0;
         _session.DebugEnterDoor();
         // Stops early if the door sequence ends the stage before N ticks.
-        for (int i = 0; i < ticks && _session.Status == StageStatus.InProgress; i++)
+        for (int i = 0; i < ticks && _session.Status == StageStatus.Playing; i++)
         {
             _session.Tick(PlayerInput.None);
         }
@@ -436,10 +436,10 @@ public class GameScene : SceneBase
                 // Sprites are 16×16, so +8 is the centre. A hit is any click within 16 px of it.
                 bool overPlayer = Math.Abs(pointer.X - (p.X + 8)) <= 16
                               && Math.Abs(pointer.Y - (p.Y + 8)) <= 16;
-                // Only live enemies in the current room count, and Revolver enemies are never
+                // Only live enemies in the current room count, and movable blocks are never
                 // clickable targets.
                 var hoveredEnemy = _session.Enemies.FirstOrDefault(e =>
-                e.Alive && e.Kind != EnemyKind.Revolver && e.Room == _session.CurrentRoom &&
+                e.Alive && e.Kind != EnemyKind.MovableBlock && e.Room == _session.CurrentRoom &&
                 Math.Abs(pointer.X - (e.X + 8)) <= 16 &&
                 Math.Abs(pointer.Y - (e.Y + 8)) <= 16);
                 // Clicking an enemy on the player's level turns to it and uses
@@ -566,7 +566,7 @@ public class GameScene : SceneBase
             }
             // End demo playback if the script duration is over
             if (_isDemo &&
-                (_session.TickCount >= script.LastTick || _session.Status != StageStatus.InProgress))
+                (_session.TickCount >= script.LastTick || _session.Status != StageStatus.Playing))
             {
                 GameAudio.StopMusic();
                 GameNavigation.GoTo(GameSceneId.MainMenu);
@@ -619,7 +619,7 @@ public class GameScene : SceneBase
             _phase = Phase.Cleared;
             _phaseTicks = 0;
         }
-        else if (_session.Status == StageStatus.Died)
+        else if (_session.Status == StageStatus.Dead)
         {
             GameAudio.StopMusic();
             _phase = Phase.DeathHold;
@@ -630,13 +630,13 @@ public class GameScene : SceneBase
     private void HandleEvent(GameEvent e)
     {
         GameAudio.Play(e);
-        if (e.Kind == GameEventKind.DoorCompleted)
+        if (e.Kind == GameEventKind.DoorOpened)
         {
             // The flash counts down only in PlayTick, so it freezes while paused.
             _doorFlashTicks = 8;
         }
 
-        if (e.Kind == GameEventKind.Bonus1000Earned)
+        if (e.Kind == GameEventKind.ExtraLife)
         {
             _run = _run.GainLife();
         }
@@ -720,7 +720,7 @@ public class GameScene : SceneBase
         if (RomContent.IsContest)
         {
             // Contest mode returns to the campaign selection after each stage.
-            Nez.Core.Scene = new CampaignSelectionScene(fromInGame: true, fromContest: false);
+            Nez.Core.Scene = new CampaignSelectionScene(stages: true, showContestTitle: false);
             return;
         }
         // The last stage goes to the ending before the every-tenth-stage world map check.
@@ -768,7 +768,7 @@ public class GameScene : SceneBase
         ItemKind tool = player.Holding;
         // This range check relies on the ItemKind order: every tool lies between Pickaxe and
         // SpadeAlternate.
-        if (tool is < ItemKind.Pickaxe or > ItemKind.SpadeAlternate)
+        if (tool is < ItemKind.Pickaxe or > ItemKind.Drill)
         {
             return false;
         }
@@ -788,8 +788,8 @@ public class GameScene : SceneBase
             int feetTileY = RoomMap.FloorDiv(player.Y);
             int torsoTileY = RoomMap.FloorDiv(player.Y + 8);
             if (cell >= 0 && cell < 32
-                && (map.Get(cell, feetTileY) == TerrainKind.Block
-                    || map.Get(cell, torsoTileY) == TerrainKind.Block)
+                && (map.Get(cell, feetTileY) == TerrainKind.Wall
+                    || map.Get(cell, torsoTileY) == TerrainKind.Wall)
                 && Math.Abs(tileY - feetTileY) <= 3)
             {
                 player.Facing = facing;
@@ -807,7 +807,7 @@ public class GameScene : SceneBase
                 : player.X - 8);
             if (feetTileY < 24 && cell is >= 0
                 and < 32
-                && map.Get(cell, feetTileY) == TerrainKind.Block
+                && map.Get(cell, feetTileY) == TerrainKind.Wall
                 && (Math.Abs(tileY - feetTileY) <= 2 || Math.Abs(tileX - cell) <= 2))
             {
                 player.Facing = facing;
@@ -833,7 +833,7 @@ public class GameScene : SceneBase
                 {
                     continue;
                 }
-                if (map.Get(cx, ty) == TerrainKind.Block)
+                if (map.Get(cx, ty) == TerrainKind.Wall)
                 {
                     target = (cx, ty);
                     break;
@@ -866,8 +866,8 @@ public class GameScene : SceneBase
             // bound of 30 keeps cx + 1 on the map.
             for (int cx = targetX; cx < 30; ++cx)
             {
-                if (map.Get(cx, targetY) == TerrainKind.Block
-                    && map.Get(cx + 1, targetY) != TerrainKind.Block)
+                if (map.Get(cx, targetY) == TerrainKind.Wall
+                    && map.Get(cx + 1, targetY) != TerrainKind.Wall)
                 {
                     standCandidates.Add(((cx + 1) * 8, y, Facing.Left));
                     break;
@@ -877,8 +877,8 @@ public class GameScene : SceneBase
             // bound of 2 keeps cx - 2 at zero or above.
             for (int cx = targetX; cx >= 2; --cx)
             {
-                if (map.Get(cx, targetY) == TerrainKind.Block
-                    && map.Get(cx - 1, targetY) != TerrainKind.Block)
+                if (map.Get(cx, targetY) == TerrainKind.Wall
+                    && map.Get(cx - 1, targetY) != TerrainKind.Wall)
                 {
                     standCandidates.Add(((cx - 2) * 8, y, Facing.Right));
                     break;
@@ -923,9 +923,9 @@ public class GameScene : SceneBase
                 player.Y,
                 stand.X,
                 stand.Y,
-                treatFakeStrongAsWall: false,
-                treatDirectTerrainAsWall: null,
-                extraPassages: session.GetRevolvingDoorPassages());
+                canJump: false,
+                isSolidExtra: null,
+                doors: session.GetRevolvingDoorPassages());
             // The shortest path wins, and ties keep the earlier candidate. The path is used only
             // to choose a stand point; the navigator plans its own route from SetTarget.
             if (path != null && (bestPath == null || path.Count < bestPath.Count))

@@ -1,14 +1,13 @@
 using System.Text;
 using System.IO;
-using KingsValley.Core.GameData;
 using KingsValley.Core.Gameplay;
-using KingsValley.Core.Progression;
 using KingsValley.Core.SaveSystem;
 using KingsValley.Core.Stages;
 using KingsValley.Engine.Assets;
 using KingsValley.Engine.Graphics;
 using KingsValley.Engine.Input;
 using KingsValley.Engine.Navigation;
+using KingsValley.Engine.UI;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
@@ -32,7 +31,7 @@ public class MainMenuScene : SceneBase
         {
             // Returns before the menu music and the menu entity are set up, so this scene has no
             // MenuRenderer.
-            Nez.Core.Scene = new CampaignSelectionScene(autoConfirm: true, skipToCampaigns: true);
+            Nez.Core.Scene = new CampaignSelectionScene(stages: true, showContestTitle: true);
             return;
         }
         // The title-screen loop (main theme) belongs to the menu music,
@@ -270,7 +269,7 @@ public class MainMenuScene : SceneBase
             if (_titleOption == 1)
                 GameNavigation.GoTo(GameSceneId.Editor);
             else if (RomContent.IsContestAvailable)
-                Nez.Core.Scene = new CampaignSelectionScene(autoConfirm: false, skipToCampaigns: true);
+                Nez.Core.Scene = new CampaignSelectionScene(stages: false, showContestTitle: true);
             else
                 _page = Page.StartSelect;
         }

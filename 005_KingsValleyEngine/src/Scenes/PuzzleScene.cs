@@ -133,6 +133,43 @@ public class PuzzleScene : SceneBase
         public override RectangleF Bounds => new RectangleF(0, 0, 256, 212);
 
         /// <summary>
+        /// Draws the picture, then every tile from the tile sheet (16x16 tiles laid out left to
+        /// right, top to bottom; the hole is tile 24), sliding tiles between their two cells, and
+        /// the cursor frame until the puzzle is solved.
+        /// </summary>
+        public override void Render(Batcher batcher, Camera camera)
+        {
+            MsxScreen.Fill(batcher, new Rectangle(0, 0, 256, 212), Color.Black);
+            int offsetY = ScreenOffsetY;
+            if (_background != null)
+                batcher.Draw(_background, new Vector2(0, offsetY), null, Color.White, 0, Vector2.Zero, Vector2.One, SpriteEffects.None, 0);
+            if (_tiles == null)
+                return;
+            void Tile(int piece, float col, float row)
+            {
+                int perRow = System.Math.Max(1, _tiles.Width / TileSize);
+                var source = new Rectangle(piece % perRow * TileSize, piece / perRow * TileSize, TileSize, TileSize);
+                batcher.Draw(_tiles, new Vector2(BoardX + col * Pitch, BoardY + offsetY + row * Pitch), source, Color.White, 0, Vector2.Zero, Vector2.One, SpriteEffects.None, 0);
+            }
+            for (int i = 0; i < _board.Length; i++)
+            {
+                int col = i % Size, row = i / Size;
+                bool sliding = _slideProgress < 1f && _slidingPieces.Exists(p => p.ToCol == col && p.ToRow == row);
+                // A tile still sliding into this cell is drawn on its way, over the hole left behind.
+                Tile(sliding ? HolePiece : _board[i], col, row);
+            }
+            foreach (SlidingPiece piece in _slidingPieces)
+                Tile(piece.Piece, MathHelper.Lerp(piece.FromCol, piece.ToCol, _slideProgress), MathHelper.Lerp(piece.FromRow, piece.ToRow, _slideProgress));
+            if (_solved)
+                return;
+            int x = BoardX + _column * Pitch, y = BoardY + offsetY + _row * Pitch;
+            MsxScreen.Fill(batcher, new Rectangle(x, y, TileSize, 1), Color.White);
+            MsxScreen.Fill(batcher, new Rectangle(x, y + TileSize - 1, TileSize, 1), Color.White);
+            MsxScreen.Fill(batcher, new Rectangle(x, y, 1, TileSize), Color.White);
+            MsxScreen.Fill(batcher, new Rectangle(x + TileSize - 1, y, 1, TileSize), Color.White);
+        }
+
+        /// <summary>
         /// Board index of the cell at (col, row) in the 5x5 board.
         /// </summary>
         private int CellIndex(int col, int row) => row * Size + col;

@@ -334,14 +334,14 @@ public sealed class RoomBackgroundBuilder
             {
                 bool classicTransparentObjects =
                     !Assets.RomContent.Msx1OpaqueBackdrop;
-                // Pharaoh and guardian coffins cover 2 cells across and 3 cells down, starting one
+                // Mummy and gold mummy coffins cover 2 cells across and 3 cells down, starting one
                 // cell above their position. These cells are put back to mural only when objects
                 // are drawn transparently.
                 if (classicTransparentObjects)
                     foreach (var coffin in s.Coffins.Where(c =>
                         c.Position.Room == room
-                        && (c.Kind == EnemyKind.Pharaoh
-                        || c.Kind == EnemyKind.Guardian)))
+                        && (c.Kind == EnemyKind.Mummy
+                        || c.Kind == EnemyKind.GoldMummy)))
                     for (int top = coffin.Position.Y - 8;
                         top < coffin.Position.Y + 16; top += 8)
                     for (int left = coffin.Position.X;
@@ -383,12 +383,12 @@ public sealed class RoomBackgroundBuilder
                     TerrainKind current = s.Map.At(col * 8, row * 8);
                     bool passable = authored == TerrainKind.Ladder
                         || authored == TerrainKind.Marker;
-                    bool diggable = authored == TerrainKind.Diggable;
+                    bool diggable = authored == TerrainKind.Soft;
                     // A cell gets the mural back when it was authored passable and is now empty,
                     // or authored diggable and is no longer diggable. Cells that still match their
                     // authoring keep the dumped image.
                     if ((passable && current == TerrainKind.Empty)
-                        || (diggable && current != TerrainKind.Diggable))
+                        || (diggable && current != TerrainKind.Soft))
                         RestoreMsx1MuralCell(col, row, pyramid);
                 }
 
@@ -412,7 +412,7 @@ public sealed class RoomBackgroundBuilder
                     // Spent mechanisms are not drawn. Their cells are handled by the terrain
                     // refresh above.
                     if (s.IsMechanismSpent(mechanism)) continue;
-                    if (mechanism.Kind == MechanismKind.Pillar
+                    if (mechanism.Kind == MechanismKind.RotatingDoor
                         && mechanismTiles != null)
                     {
                         int phase = s.MechanismPhase(mechanism);
@@ -430,7 +430,7 @@ public sealed class RoomBackgroundBuilder
                             mechanism.Position.X, mechanism.Position.Y,
                             _msx1Palette);
                     }
-                    else if (mechanism.Kind == MechanismKind.Catapult)
+                    else if (mechanism.Kind == MechanismKind.Unknown2)
                     {
                         byte[][] catapultTiles = Mechanism2PhaseTiles(
                             mechanism.Direction);
@@ -451,7 +451,7 @@ public sealed class RoomBackgroundBuilder
                                 _msx1Palette);
                         }
                     }
-                    else if (mechanism.Kind == MechanismKind.Gate
+                    else if (mechanism.Kind == MechanismKind.Unknown4
                         && gate != null)
                         BlitMsx1TileWide(_msx1Pixels, gate,
                             mechanism.Position.X,
@@ -688,9 +688,9 @@ public sealed class RoomBackgroundBuilder
                 // Phases are clamped to 0-3 to match the four tile files per mechanism.
                 int phase = Math.Clamp(phaseFor?.Invoke(mechanism)
                     ?? mechanism.InitialPhase, 0, 3);
-                byte[][] tiles = mechanism.Kind == MechanismKind.Pillar
+                byte[][] tiles = mechanism.Kind == MechanismKind.RotatingDoor
                     ? MechanismPhaseTiles()
-                    : mechanism.Kind == MechanismKind.Catapult
+                    : mechanism.Kind == MechanismKind.Unknown2
                     ? Mechanism2PhaseTiles(mechanism.Direction) : null;
                 // An empty phase tile means that file was missing or too short, so nothing is
                 // drawn for it.
@@ -699,7 +699,7 @@ public sealed class RoomBackgroundBuilder
                     BlitMsx1Tile(msx1Pixels, tiles[phase],
                         mechanism.Position.X, mechanism.Position.Y,
                         palette);
-                else if (mechanism.Kind == MechanismKind.Gate)
+                else if (mechanism.Kind == MechanismKind.Unknown4)
                 {
                     byte[] gate = MechanismTile4();
                     if (gate != null)
@@ -747,13 +747,13 @@ public sealed class RoomBackgroundBuilder
             foreach (var mechanism in mechanisms.Where(m => m.Position.Room
                 == room))
             {
-                if (mechanism.Kind == MechanismKind.Pillar
+                if (mechanism.Kind == MechanismKind.RotatingDoor
                     && mechanismTiles != null)
                     BlitTile(img, mechanismTiles[Math.Clamp(
                         phaseFor?.Invoke(mechanism)
                         ?? mechanism.InitialPhase, 0, 3)],
                         mechanism.Position.X, mechanism.Position.Y);
-                else if (mechanism.Kind == MechanismKind.Catapult)
+                else if (mechanism.Kind == MechanismKind.Unknown2)
                 {
                     byte[][] catapultTiles = Mechanism2PhaseTiles(
                         mechanism.Direction);
@@ -762,7 +762,7 @@ public sealed class RoomBackgroundBuilder
                             phaseFor?.Invoke(mechanism) ?? 0, 0, 3)],
                             mechanism.Position.X, mechanism.Position.Y);
                 }
-                else if (mechanism.Kind == MechanismKind.Gate && gate != null)
+                else if (mechanism.Kind == MechanismKind.Unknown4 && gate != null)
                     BlitTileWide(img, gate, mechanism.Position.X,
                         mechanism.Position.Y, 32);
             }
@@ -854,11 +854,11 @@ public sealed class RoomBackgroundBuilder
             foreach (var mechanism in mechanisms)
             {
                 if (s.IsMechanismSpent(mechanism)) continue;
-                if (mechanism.Kind == MechanismKind.Pillar
+                if (mechanism.Kind == MechanismKind.RotatingDoor
                     && mechanismTiles != null)
                     BlitTile(img, mechanismTiles[s.MechanismPhase(mechanism)],
                         mechanism.Position.X, mechanism.Position.Y);
-                else if (mechanism.Kind == MechanismKind.Catapult)
+                else if (mechanism.Kind == MechanismKind.Unknown2)
                 {
                     byte[][] catapultTiles = Mechanism2PhaseTiles(
                         mechanism.Direction);
@@ -866,7 +866,7 @@ public sealed class RoomBackgroundBuilder
                         BlitTile(img, catapultTiles[s.MechanismPhase(mechanism)],
                             mechanism.Position.X, mechanism.Position.Y);
                 }
-                else if (mechanism.Kind == MechanismKind.Gate && gate != null)
+                else if (mechanism.Kind == MechanismKind.Unknown4 && gate != null)
                     BlitTileWide(img, gate, mechanism.Position.X,
                         mechanism.Position.Y, 32);
             }

@@ -58,7 +58,7 @@ public sealed class RoomRenderer : RenderableComponent
         var s = _session();
 
         // Contest shows its whole completion page plus the HUD.
-        if (RomContent.IsContest && s is not null && s.Exit == ExitPhase.TransitioningOut)
+        if (RomContent.IsContest && s is not null && s.Exit == ExitPhase.ClearScreen)
         {
             // Only the completion page and the HUD are drawn here; room, curtain, banner and flash
             // are skipped.
@@ -73,13 +73,13 @@ public sealed class RoomRenderer : RenderableComponent
         if (s is not null) DrawRoom(batcher, s);
 
         // Outside Contest, the HUD is hidden while the stage-clear page is shown.
-        bool published = s is not null && s.Exit == ExitPhase.TransitioningOut;
+        bool published = s is not null && s.Exit == ExitPhase.ClearScreen;
         if (!published || RomContent.IsContest)
         {
             DrawHud(batcher, _run(), s);
         }
 
-        if (s is not null && s.CurtainBands > 0 && s.Exit is ExitPhase.DoorClosing or ExitPhase.TransitioningOut)
+        if (s is not null && s.CurtainBands > 0 && s.Exit is ExitPhase.Curtain or ExitPhase.ClearScreen)
         {
             DrawCurtain(batcher, s.CurtainBands);
         }
@@ -129,7 +129,7 @@ public sealed class RoomRenderer : RenderableComponent
                     // The coffin box is 16 wide and spans Y-8 to Y+16, matching the sprite raised
                     // by CoffinRise.
                     bool coffinFrame = s.Coffins.Any(c => c.Position.Room == s.CurrentRoom &&
-                        c.Kind is EnemyKind.Coffin or EnemyKind.Trapdoor && x >= c.Position.X && x < c.Position.X + 16 &&
+                        c.Kind is EnemyKind.Mummy or EnemyKind.GoldMummy && x >= c.Position.X && x < c.Position.X + 16 &&
                         y >= c.Position.Y - CoffinRise && y < c.Position.Y + 16);
                     // && binds tighter than ||, so this means (32x32 door box or coffin box), all
                     // gated on a non-opaque backdrop.
@@ -146,7 +146,7 @@ public sealed class RoomRenderer : RenderableComponent
         DrawDoor(batcher, s, pyr);
         foreach (var c in s.Coffins)
         {
-            if (c.Position.Room != s.CurrentRoom || c.Kind is not (EnemyKind.Coffin or EnemyKind.Trapdoor)) continue;
+            if (c.Position.Room != s.CurrentRoom || c.Kind is not (EnemyKind.Mummy or EnemyKind.GoldMummy)) continue;
             // Closed coffins are skipped only on MSX1 with an opaque backdrop.
             if (c.Look != CoffinLook.Closed || !RomContent.Msx1OpaqueBackdrop || RomContent.Flavor != ArtFlavor.Msx1)
                 MsxScreen.Draw(batcher, CoffinSprite(c.Look, pyr),
@@ -242,7 +242,7 @@ public sealed class RoomRenderer : RenderableComponent
 
     private static void DrawEnemy(Batcher batcher, Enemy e, int pyramid, int tick)
     {
-        if (e.Kind == EnemyKind.Sphinx)
+        if (e.Kind == EnemyKind.MovableBlock)
         {
             if (RomContent.Flavor == ArtFlavor.Msx1)
             {
@@ -263,7 +263,7 @@ public sealed class RoomRenderer : RenderableComponent
     private static void DrawPlayer(Batcher batcher, StageSession s)
     {
         var p = s.Player;
-        if (s.Exit == ExitPhase.Cleared)
+        if (s.Exit == ExitPhase.ClearScreen)
         {
             // After clearing, the stand pose is drawn, with the held item choosing the sprite set.
             MsxScreen.Draw(batcher, $"vick_s{(int)p.Holding}_{PlayerPoses.Stand(p.Facing):00}",
@@ -273,31 +273,31 @@ public sealed class RoomRenderer : RenderableComponent
         int type = (int)p.PoseSet;
         string file = p.PoseSet switch
         {
-            PlayerPoseSet.Falling => $"vick_x_{p.Pose:00}",
-            PlayerPoseSet.Dead => $"vick_d_{p.Pose:00}",
+            PlayerPoseSet.Door => $"vick_x_{p.Pose:00}",
+            PlayerPoseSet.Death => $"vick_d_{p.Pose:00}",
             _ => $"vick_s{type}_{p.Pose:00}"
         };
         // The facing shift is dropped while climbing.
         int mirror = p.Facing == Facing.Right && p.State != PlayerState.Climbing ? PlayerFacingShift : 0;
         // The MSX1 death strip is not shifted for facing.
-        if (RomContent.Flavor == ArtFlavor.Msx1 && p.PoseSet == PlayerPoseSet.Dead) mirror = 0;
+        if (RomContent.Flavor == ArtFlavor.Msx1 && p.PoseSet == PlayerPoseSet.Death) mirror = 0;
         MsxScreen.Draw(batcher, file, p.X + mirror, p.Y - PlayerSpriteRise);
     }
 
     private static string CoffinSprite(CoffinLook look, int pyramid) => look switch
     {
-        CoffinLook.Ghost => $"coffin_ajar_p{pyramid}",
-        CoffinLook.Empty => $"coffin_open_p{pyramid}",
+        CoffinLook.Ajar => $"coffin_ajar_p{pyramid}",
+        CoffinLook.Open => $"coffin_open_p{pyramid}",
         _ => $"coffin_p{pyramid}",
     };
 
     private static string ItemSprite(ItemKind k) => k switch
     {
-        ItemKind.Dagger => "knife",
+        ItemKind.Knife => "knife",
         ItemKind.Boomerang => "boomerang",
         ItemKind.Shovel => "shovel",
         ItemKind.Pickaxe => "pickaxe",
-        ItemKind.Mallet => "hammer",
+        ItemKind.Hammer => "hammer",
         ItemKind.Drill => "drill",
         _ => string.Empty,
     };
@@ -370,7 +370,7 @@ public sealed class RoomRenderer : RenderableComponent
         MsxScreen.Number(batcher, result.Rest, 2, 136, 104);
 
         // The password is hidden only at the PlayerReady step.
-        if (s.ClearStep != ExitClearStep.PlayerReady)
+        if (s.ClearStep != ExitClearStep.Tail)
         {
             MsxScreen.Text(batcher, "PASS WORD", 88, 144);
             MsxScreen.Text(batcher, result.ClearScreenPassword, 92, 160);
