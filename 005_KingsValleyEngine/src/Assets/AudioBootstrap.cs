@@ -288,7 +288,7 @@ public static class AudioBootstrap
                     + ". Working cartridge SHA-1 "
                     + Convert.ToHexString(SHA1.HashData(workingRom)).ToLowerInvariant()
                     + ". Complete original patch archive and license are bundled. Source: "
-                    + ContestEnglishPatch.Source;
+                    + ContestEnglishPatch.ArchiveUrl;
             options.RomPath = workingRomPath;
             // The profile is reloaded from the working bytes because they may hash differently, so
             // its variant, and hence the package path, can differ from what Start found.
@@ -386,6 +386,9 @@ public static class AudioBootstrap
                         note),
                     line => Console.WriteLine("[ExtractionReport] " + line));
                 lock (Gate) _lastReportPath = reportPath;
+                // The gallery shows what a completed extraction produced.
+                if (outcome == "completed" && extractedDirectory is not null)
+                    ExtractionPreview.Build(extractedDirectory, pendingPackage, raw, line => Console.WriteLine("[ExtractionReport] " + line));
             }
             catch (Exception reportEx) { Console.WriteLine("[ExtractionReport] could not write report: " + reportEx.Message); }
             // Completed receives true only for the graphics outcome "completed". Handlers run on

@@ -67,7 +67,7 @@ public static class GfxVariant
         Set(candidates[next].Id, reloadScene);
     }
 
-    public static void Set(string id, bool reloadScene = false)
+    public static void Set(string id, bool reloadScene = false, bool save = true)
     {
         var next = ArtSets.Find(RomContent.Available, id);
         if (next == null || next.Id == Current.Id) return;
@@ -93,7 +93,8 @@ public static class GfxVariant
         settings.GfxRom = next.Id;
         if (next.CampaignId == "original")
             settings.OriginalGfxRom = next.Id;
-        ProfileSaveService.Save(settings);
+        if (save)
+            ProfileSaveService.Save(settings);
 
         // Cached assets and screen state are dropped so the next draw loads from the new root.
         GameAssets.Unload();

@@ -153,7 +153,7 @@ public static class ContestCartridge
             murals[pyramid.ToString()] = new { odd = RomDirectExtractor.MuralCodes(reader, pyramid, "odd"),
                 even = RomDirectExtractor.MuralCodes(reader, pyramid, "even") };
             palettes[pyramid.ToString()] = machine.SnapshotScreen5().Palette
-                .Select(c => new[] { c.R, c.G, c.B }).ToArray();
+                .Select(c => new int[] { c.R, c.G, c.B }).ToArray();
             // Each pyramid has a 5-byte record, so pyramid 1 starts at 0x1F6AC. Bytes 3 and 4 hold
             // a little-endian address.
             int e19 = 0x1F6A7 + pyramid * 5, pattern = rom[e19 + 3] | rom[e19 + 4] << 8;
@@ -193,7 +193,7 @@ public static class ContestCartridge
             string path = Path.Combine(destination, name + ".bin");
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             File.WriteAllBytes(path, ScreenAssembler.Encode(screen.Width, screen.Height,
-                screen.Palette, screen.Indices, screen.HasAlpha, ScreenPaletteModel.Static));
+                screen.Palette, screen.Indices, screen.HasAlpha, ScreenPaletteModel.V9938));
         }
 
         var sequence = new Msx2VdpRunner(Msx2ExecutionImage.For(rom));

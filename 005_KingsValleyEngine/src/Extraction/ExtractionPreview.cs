@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using KingsValley.Core.Screens;
 using KingsValley.Engine.Platform;
-using Garmetix.MsxGraphics.Vdp;
 
 namespace KingsValley.Engine.Extraction;
 
@@ -773,7 +772,7 @@ where the MSX1 font lives (A–Z, 0–9 in patterns 192+ and 224+).</p>
         WriteChunk(stream, "IEND", []);
     }
 
-    private static void WritePngRgba(string path, int width, int height, byte[] rgba)
+    internal static void WritePngRgba(string path, int width, int height, byte[] rgba)
     {
         using var stream = File.Create(path);
         stream.Write([137, 80, 78, 71, 13, 10, 26, 10]);

@@ -22,6 +22,6 @@ internal static class Msx1GraphicsPipeline
         });
         step("msx1 mechanisms", () => Msx1MechanismFrames.Write(context.Rom, destination, log, token));
         step("msx1 atlas", () => RomSpriteAtlas.Build(
-            context.Rom, destination, log, contrast: false, imageSize: 7200, token));
+            context.Rom, destination, log, force: false, poseFrames: 7200, token));
     }
 }

@@ -130,7 +130,7 @@ public static class Msx1IntroAnimation
         File.WriteAllBytes(Path.Combine(folder, "intro_vick.bin"),
             ScreenAssembler.Encode(sourceTileBanks.Count * 16, 32,
                 RomScreens.TmsPalette, stripCells, true,
-                ScreenPaletteModel.VdpPair));
+                ScreenPaletteModel.V9938));
         animation.Save(Path.Combine(folder, "intro_vick.json"));
         log?.Invoke($"MSX1 intro: {animation.Frames.Count} native vblanks, {sourceTileBanks.Count} sprite poses, exact positions and visibility.");
     }

@@ -137,7 +137,7 @@ public static class Msx1SupplementalScreens
     /// </summary>
     internal static byte[] CropScreen2(MiniMsx machine, int x, int y, int width, int height)
     {
-        var full = Tms9918.DecodeScreen2(machine.Vram, machine.VdpRegisters, borderBlack: true);
+        var full = Tms9918.DecodeScreen2(machine.Vram, machine.VdpRegisters, resolveBackdrop: true);
         var result = new byte[width * height];
         for (var row = 0; row < height; row++)
             Array.Copy(full, (y + row) * 256 + x, result, row * width, width);

@@ -102,7 +102,7 @@ public static class Msx2Screens
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             File.WriteAllBytes(path, ScreenAssembler.Encode(
                 image.Width, image.Height, image.Palette, image.Indices, image.HasAlpha,
-                ScreenPaletteModel.Rgb));
+                ScreenPaletteModel.V9938));
             log?.Invoke("MSX2 native screen: " + relative);
         }
     }
@@ -129,7 +129,7 @@ public static class Msx2Screens
         var attributes = Enumerable.Range(0, count * 4).Select(i => machine.Memory((ushort)(59392 + i))).ToArray();
         var definitions = Enumerable.Range(0, count * 16).Select(i => machine.Memory((ushort)(53760 + i))).ToArray();
         var pixels = Garmetix.MsxGraphics.Video.V9938Sprites.DecodeRegion(
-            machine.Vram, machine.VdpRegisters, attributes, definitions, x, y, width, height, alpha: false);
+            machine.Vram, machine.VdpRegisters, attributes, definitions, x, y, width, height, scanlineLimit: false);
         // The palette comes from a fresh full-screen snapshot taken after decoding.
         return new ScreenData(width, height, true, machine.SnapshotScreen5().Palette, pixels);
     }

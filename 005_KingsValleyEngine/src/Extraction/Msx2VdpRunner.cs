@@ -253,10 +253,12 @@ public sealed class Msx2VdpRunner
 
     /// <summary>Invokes a ROM routine and stops at its matching RET.</summary>
     public void Invoke(ushort address, byte? accumulator = null, ushort? hl = null, ushort? de = null,
-        ushort? bc = null, ushort? ix = null)
+        ushort? bc = null, ushort? ix = null, byte? b = null)
     {
         var r = _cpu.Registers;
         if (accumulator != null) r.A = accumulator.Value;
+        // B is set before BC, so a caller that passes both gets the whole BC pair.
+        if (b != null) r.BC = (short)(b.Value << 8 | (byte)r.BC);
         if (hl != null) r.HL = (short)hl.Value;
         if (de != null) r.DE = (short)de.Value;
         if (bc != null) r.BC = (short)bc.Value;

@@ -42,7 +42,7 @@ public static class RomRoomDumps {
                     throw new InvalidDataException($"Room s{stage:00}_r{room:00} remained blank after retry ({litPixels} visible pixels).");
                 // Reads VRAM left by the second render of LoadAndDecode.
                 patternAnimations.CaptureRoom(machine.Vram, machine.VdpRegisters, stage, room);
-                File.WriteAllBytes(Path.Combine(directory, $"s{stage:00}_r{room:00}.bin"), ScreenAssembler.Encode(256, 192, TmsPalette, pixels, false, ScreenPaletteModel.Msx1));
+                File.WriteAllBytes(Path.Combine(directory, $"s{stage:00}_r{room:00}.bin"), ScreenAssembler.Encode(256, 192, TmsPalette, pixels, false, ScreenPaletteModel.Tms9918));
             }
         }
         patternAnimations.Save(extractedDirectory);
@@ -100,7 +100,7 @@ public static class RomRoomDumps {
             var cropped = new byte[width * height];
             for (var row = 0; row < height; row++) Array.Copy(original, (y + row) * 256 + x, cropped, row * width, width);
             if (cropped.All(p => p < 2)) throw new InvalidDataException("Native object capture is blank: " + name);
-            File.WriteAllBytes(path, ScreenAssembler.Encode(width, height, TmsPalette, cropped, false, ScreenPaletteModel.Msx1));
+            File.WriteAllBytes(path, ScreenAssembler.Encode(width, height, TmsPalette, cropped, false, ScreenPaletteModel.Tms9918));
             File.WriteAllText(path + ".source.json", JsonSerializer.Serialize(new { stage, room, x, y, width, height }));
         }
         // Zeroes the first byte of each 8-byte record: 64 records at 0xE300-0xE4F8 and 16 at

@@ -110,7 +110,7 @@ public static class RomSpriteAtlas
         Directory.CreateDirectory(roomsDirectory);
         File.WriteAllBytes(Path.Combine(roomsDirectory, "door_clean.bin"),
             ScreenAssembler.Encode(32, 32, RomScreens.TmsPalette,
-                cleanDoorSheet, false, ScreenPaletteModel.Msx1));
+                cleanDoorSheet, false, ScreenPaletteModel.Tms9918));
 
         // Native renderer-entry screens are copied, never rotated from
         // another item's member. Their decoder runs in this same publish.
@@ -143,7 +143,7 @@ public static class RomSpriteAtlas
         RomDirectExtractor.PackSprites(direct, artDirectory, "kv2", log);
         RomDirectExtractor.BuildIntroVickScreen(direct,
             Path.Combine(extractedDirectory, "Screens"), RomScreens.TmsPalette,
-            ScreenPaletteModel.Msx1);
+            ScreenPaletteModel.Tms9918);
         // The verified final-intro movement table, native cell strides,
         // camera pan and five intro music entry points.
         Msx1IntroAnimation.Write(rom, extractedDirectory, log, token);

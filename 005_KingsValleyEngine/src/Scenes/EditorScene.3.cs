@@ -66,13 +66,13 @@ public partial class EditorScene : SceneBase
                 Box(new Rectangle(342, 42, 1, 26), Border); Box(new Rectangle(541, 42, 1, 26), Border);
                 Button("Undo", new Rectangle(x + 8, 39, 64, 32), Undo, enabled: _state.History.CanUndo);
                 Button("Redo", new Rectangle(x + 78, 39, 64, 32), Redo, enabled: _state.History.CanRedo);
-                Button("Check", new Rectangle(_size.X - 206, 39, 88, 32), () => NextIssue(false), tooltip: "Check level");
+                Button("Check", new Rectangle(_size.X - 206, 39, 88, 32), () => NextIssue(false), diagnosticName: "Check level");
                 Button("Test", new Rectangle(_size.X - 112, 39, 96, 32), TestWithCheck, false, true, new Color(25, 111, 57));
                 Box(new Rectangle(0, 80, _size.X, 24), Panel);
                 Label(
                     $"{_state.Name}{(Dirty ? "  *" : "")}  /  {(Dirty ? "Unsaved changes" : "Ready")}",
                     new Rectangle(16, 80, _size.X - 180, 24), 14, Dirty ? Gold : Muted);
-                Button("Keys", new Rectangle(_size.X - 154, 79, 66, 24), () => { _modal = "help"; _rebuild = true; }, tooltip: "Keyboard help");
+                Button("Keys", new Rectangle(_size.X - 154, 79, 66, 24), () => { _modal = "help"; _rebuild = true; }, diagnosticName: "Keyboard help");
                 Button("Back", new Rectangle(_size.X - 82, 79, 66, 24), () => Guard(() => { DeleteRecovery(); GameNavigation.GoTo(GameSceneId.MainMenu); }));
 
                 // Two columns rounded up, so 3 options take 2 rows, as do 4.
@@ -101,7 +101,7 @@ public partial class EditorScene : SceneBase
                     var r = index == 4
                         ? new Rectangle(14, 220, _layout.Left.Width - 28, 30)
                         : new Rectangle(14 + (index % 2) * (w + 6), 148 + (index / 2) * 36, w, 30);
-                    Button(categories[index], r, () => { _category = category; _rebuild = true; }, fill: _category == index);
+                    Button(categories[index], r, () => { _category = category; _rebuild = true; }, _category == index);
                 }
 
                 SectionHeader("TILE PALETTE", new Rectangle(7, 258, _layout.Left.Width - 14, 24));
@@ -114,7 +114,7 @@ public partial class EditorScene : SceneBase
                     // The loop variable is copied for the same closure reason as in the category
                     // loop.
                     int mode = index;
-                    Button(new[] { "Select", "Brush", "Fill" }[index], new Rectangle(12 + index * (bw + 6), tools, bw, 32), () => { _mode = mode; _rebuild = true; }, fill: _mode == index);
+                    Button(new[] { "Select", "Brush", "Fill" }[index], new Rectangle(12 + index * (bw + 6), tools, bw, 32), () => { _mode = mode; _rebuild = true; }, _mode == index);
                 }
 
                 // The shortcut hints start at _size.Y - 127, so they are drawn only when the paint
@@ -149,7 +149,7 @@ public partial class EditorScene : SceneBase
                 Button("-", new Rectangle(zoomX, bottom, 42, 30), () => Zoom(false));
                 // In the stage view this control shows the world camera scale and fits the stage
                 // when clicked. In room view it is a plain label showing the layout zoom.
-                if (_overview) Button($"{_worldCamera.Scale * 100:0}% Fit", new Rectangle(zoomX + 45, bottom, 82, 30), FitWorld, tooltip: "Fit stage");
+                if (_overview) Button($"{_worldCamera.Scale * 100:0}% Fit", new Rectangle(zoomX + 45, bottom, 82, 30), FitWorld, diagnosticName: "Fit stage");
                 else Label($"{_layout.Zoom * 100}%", new Rectangle(zoomX + 45, bottom, 82, 30), 15, Muted, true);
                 Button("+", new Rectangle(zoomX + 128, bottom, 42, 30), () => Zoom(true));
                 Button(_overview ? "Room view" : "Full stage", new Rectangle(_layout.Canvas.X + 164, 108, 100, 30), ToggleWorld);
@@ -174,7 +174,7 @@ public partial class EditorScene : SceneBase
                         var option = options[index];
                         var rectangle = new Rectangle(14, 292 + index * 48, _layout.Left.Width - 28, 42);
                         bool selected = !_editor._isEraser && _editor._tool == EditorTool.Enemy && _editor._sub[EditorTool.Enemy] == option.Sub;
-                        Button("", rectangle, () => ChooseTool(option.Tool, option.Sub), fill: selected, tooltip: "tool." + option.Name);
+                        Button("", rectangle, () => ChooseTool(option.Tool, option.Sub), selected, diagnosticName: "tool." + option.Name);
                         Icon(option.Sprite, new Rectangle(rectangle.X + 5, rectangle.Y + 5, 32, 32));
                         Label(option.Name, new Rectangle(rectangle.X + 44, rectangle.Y + 4, rectangle.Width - 50, 34), 13, selected ? Gold : TextColor);
                     }
@@ -188,7 +188,7 @@ public partial class EditorScene : SceneBase
                         // The eraser is the option whose Tool is null. A Sub of -1 matches any
                         // sub-tool of that tool.
                         bool selected = _editor._isEraser ? option.Tool == null : option.Tool == _editor._tool && (option.Sub < 0 || option.Sub == _editor._sub[_editor._tool]);
-                        Button("", rectangle, () => ChooseTool(option.Tool, option.Sub), fill: selected, tooltip: "tool." + option.Name);
+                        Button("", rectangle, () => ChooseTool(option.Tool, option.Sub), selected, diagnosticName: "tool." + option.Name);
                         // With a 68-pixel cell the icon height is Math.Min(28, 38) = 28.
                         Icon(option.Sprite, new Rectangle(rectangle.X + rectangle.Width / 2 - 13, rectangle.Y + 4, 26, Math.Min(28, cell - 30)));
                         Label(option.Name, new Rectangle(rectangle.X + 5, rectangle.Bottom - 25, rectangle.Width - MaximumCustomSlots, 22), 12, selected ? Gold : TextColor, true);
@@ -222,8 +222,8 @@ public partial class EditorScene : SceneBase
                     ],
                     2 =>
                     [
-                        ("Mummy", EditorTool.Enemy, 0, EditorEnemySprite(EnemyKind.Standard)),
-                        ("Gold mummy", EditorTool.Enemy, 1, EditorEnemySprite(EnemyKind.Gold)),
+                        ("Mummy", EditorTool.Enemy, 0, EditorEnemySprite(EnemyKind.Mummy)),
+                        ("Gold mummy", EditorTool.Enemy, 1, EditorEnemySprite(EnemyKind.GoldMummy)),
                         ("Guard", EditorTool.Enemy, 2, EditorEnemySprite(EnemyKind.Guard)),
                         ("Rock", EditorTool.Enemy, 3, EditorEnemySprite(EnemyKind.Rock))
                     ],

@@ -6,11 +6,8 @@ using KingsValley.Core;
 using KingsValley.Core.Stages;
 using KingsValley.Engine.Assets;
 using KingsValley.Engine.Diagnostics;
-using KingsValley.Engine.Gameplay;
-using KingsValley.Engine.Game;
 using KingsValley.Engine.Graphics;
 using KingsValley.Engine.Input;
-using KingsValley.Engine.World;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Nez;
@@ -185,14 +182,14 @@ private sealed partial class Workspace : IDisposable
         }
 
         private void Button(string title, Rectangle rect, Action action,
-            bool selected = false, bool enabled = true, Color? color = null, string? diagnosticName = null)
+            bool selected = false, bool enabled = true, Color? color = null, string? diagnosticName = null, bool primary = false)
         {
             Box(rect, selected ? Gold : Border);
             var fill = new RectangleRuntime(true)
             {
                 IsFilled = true,
                 StrokeWidth = 0,
-                FillColor = color ?? (selected ? new(90, 73, 27) : new(29, 42, 61)),
+                FillColor = color ?? (selected ? new(90, 73, 27) : primary ? new(25, 111, 57) : new(29, 42, 61)),
             };
             Position(fill, new(rect.X + 1, rect.Y + 1, rect.Width - 2, rect.Height - 2));
             _root.AddChild(fill);
@@ -362,9 +359,9 @@ private sealed partial class Workspace : IDisposable
             source["rooms"] = new JsonArray(new JsonObject
             {
                 ["index"] = 1,
-                ["rows"] = new JsonArray(Enumerable.Range(0, Rows).Select(y =>
+                ["rows"] = new JsonArray(Enumerable.Range(0, Rows).Select(y => JsonValue.Create(
                     new string(Enumerable.Range(0, Columns).Select(x =>
-                        x < 2 || x >= 30 || y < 2 || y >= 22 ? '#' : '.').ToArray())).ToArray())
+                        x < 2 || x >= 30 || y < 2 || y >= 22 ? '#' : '.').ToArray()))).ToArray())
             });
             foreach (string name in new[] { "items", "coffins", "mechanisms", "soulStones", "ladders", "goldenLadders" })
                 source[name] = new JsonArray();

@@ -9,9 +9,7 @@ using KingsValley.Core;
 using KingsValley.Core.Gameplay;
 using KingsValley.Core.Stages;
 using KingsValley.Engine.Assets;
-using KingsValley.Engine.Audio;
 using KingsValley.Engine.Diagnostics;
-using KingsValley.Game;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
@@ -263,7 +261,7 @@ public partial class EditorScene : SceneBase
                     // Seven shortcuts per column: index 9 goes to column 1, row 2.
                     int itemColumn = index / 7, row = index % 7;
                     int left = x + itemColumn * column, top = y + 52 + row * 36;
-                    Label(Shortcuts[index].Key, new(left, top, 170, 30), 15, Gold);
+                    Label(Shortcuts[index].Keys, new(left, top, 170, 30), 15, Gold);
                     Label(Shortcuts[index].Action, new(left + 176, top, column - 186, 30), 15);
                 }
                 Label("Select mode: click an object to pick its tool and settings.",

@@ -7,7 +7,6 @@ using KingsValley.Engine.Assets;
 using KingsValley.Engine.Graphics;
 using KingsValley.Engine.Input;
 using KingsValley.Engine.Navigation;
-using KingsValley.Engine.Systems;
 
 using System;
 using System.Collections.Generic;
@@ -97,8 +96,8 @@ public partial class EditorScene : SceneBase
             // each is skipped when its room has no bounds on the stage.
             if (_selection is { } selection && _worldBounds.ContainsKey(_selectionRoom))
                 Outline(_batcher, WorldCellPixels(_selectionRoom, selection), Gold);
-            if (_issueMarker is { } issue && _worldBounds.ContainsKey(issue.Level))
-                Outline(_batcher, WorldCellPixels(issue.Level, issue.Cells), IssueColor);
+            if (_issueMarker is { } issue && _worldBounds.ContainsKey(issue.Room))
+                Outline(_batcher, WorldCellPixels(issue.Room, issue.Rect), IssueColor);
             // The hover cell is hidden while a dialog is open or the view is being panned.
             if (_hoverCell is { } hover && _worldBounds.ContainsKey(_hoverRoom) && _modal == null && !_panning)
                 Outline(_batcher, WorldCellPixels(_hoverRoom, new Rectangle(hover.X, hover.Y, 1, 1)), Color.White);

@@ -337,18 +337,18 @@ namespace KingsValley.Engine.Scenes
                                 _mechanismHeight = Math.Max(1, mechanism.HeightCells);
                                 ChooseTool(EditorTool.Mechanism, (int)(mechanism.Kind switch
                                 {
-                                    MechanismKind.StaticPlatform => mechanism.InitialPhase == 3 ? MechanismPreset.StaticLongPlatform : MechanismPreset.StaticShortPlatform,
-                                    MechanismKind.MovingPlatform => mechanism.Direction == 1 ? MechanismPreset.RightMovingPlatform : MechanismPreset.LeftMovingPlatform,
-                                    MechanismKind.Shutter => MechanismPreset.Shutter,
-                                    MechanismKind.Hammer => MechanismPreset.Hammer,
-                                    _ => MechanismPreset.AmmoLift
+                                    MechanismKind.RotatingDoor => mechanism.InitialPhase == 3 ? MechanismPreset.DoorRightLeft : MechanismPreset.DoorLeftRight,
+                                    MechanismKind.Unknown2 => mechanism.Direction == 1 ? MechanismPreset.TrapRightLeft : MechanismPreset.TrapLeftRight,
+                                    MechanismKind.FallingWall => MechanismPreset.FallingWall,
+                                    MechanismKind.Unknown4 => MechanismPreset.FloorTrap,
+                                    _ => MechanismPreset.PushBlock
                                 }));
                                 break;
                             case StageObjectKind.SoulStone:
                                 _category = 1;
                                 ChooseTool(EditorTool.SoulStone);
                                 break;
-                            case StageObjectKind.Player:
+                            case StageObjectKind.PlayerStart:
                                 _category = 1;
                                 ChooseTool(EditorTool.Player);
                                 break;
@@ -363,7 +363,7 @@ namespace KingsValley.Engine.Scenes
                         _category = 0;
                         // Terrain cells are stored row-major: index is row times Columns plus
                         // column.
-                        ChooseTool(_editor.Cells[(cell.Y * EditorScene.Columns) + cell.X] switch { TerrainKind.Ladder => EditorTool.Ladder, TerrainKind.SoftStone => EditorTool.Soft, _ => EditorTool.Wall });
+                        ChooseTool(_editor.Cells[(cell.Y * Columns) + cell.X] switch { TerrainKind.Ladder => EditorTool.Ladder, TerrainKind.Soft => EditorTool.Soft, _ => EditorTool.Wall });
                     }
                     // Overrides the mode 1 set by ChooseTool so picking leaves the editor in
                     // select mode.
@@ -394,9 +394,9 @@ namespace KingsValley.Engine.Scenes
                     var tool = _editor._tool;
                     // An option with a negative Sub matches any sub of its tool. With no matching
                     // option, a built-in or enum name is used.
-                    return Options().FirstOrDefault(o => o.Tool == tool && (o.Sub < 0 || o.Sub == _editor._sub[tool])).Label ?? (tool == EditorTool.SoulStone ? "Soul stone" : tool == EditorTool.ExitDoor ? "Exit door" : tool.ToString());
+                    return Options().FirstOrDefault(o => o.Tool == tool && (o.Sub < 0 || o.Sub == _editor._sub[tool])).Name ?? (tool == EditorTool.SoulStone ? "Soul stone" : tool == EditorTool.ExitDoor ? "Exit door" : tool.ToString());
                 }
-                private static TerrainKind TerrainFor(EditorTool tool) => tool switch { EditorTool.Soft => TerrainKind.SoftStone, EditorTool.Ladder => TerrainKind.Ladder, _ => TerrainKind.Wall };
+                private static TerrainKind TerrainFor(EditorTool tool) => tool switch { EditorTool.Soft => TerrainKind.Soft, EditorTool.Ladder => TerrainKind.Ladder, _ => TerrainKind.Wall };
                 private static bool IsTerrain(EditorTool tool) => tool == EditorTool.Wall || tool == EditorTool.Soft || tool == EditorTool.Ladder;
                 private void Paint(Point cell, bool erase)
                 {
@@ -440,7 +440,7 @@ namespace KingsValley.Engine.Scenes
                             // Adds one to undo the minus one applied when picking an item.
                             case EditorTool.Item: doc.PlaceItem(room, cell.X, cell.Y, (ItemKind)(byte)(_editor._sub[EditorTool.Item] + 1)); break;
                             case EditorTool.Enemy:
-                                doc.PlaceEnemy(room, cell.X, cell.Y, new[] { EnemyKind.Bullet, EnemyKind.Floater, EnemyKind.Pinball, EnemyKind.Stalker }[_editor._sub[EditorTool.Enemy]], _enemyLevel);
+                                doc.PlaceEnemy(room, cell.X, cell.Y, new[] { EnemyKind.Mummy, EnemyKind.GoldMummy, EnemyKind.Guard, EnemyKind.Rock }[_editor._sub[EditorTool.Enemy]], _enemyLevel);
                                 break;
                             case EditorTool.Mechanism:
                                 doc.PlaceMechanism(room, cell.X, cell.Y, (MechanismPreset)_editor._sub[EditorTool.Mechanism], _mechanismHeight);
@@ -522,7 +522,7 @@ namespace KingsValley.Engine.Scenes
                             Label("This level has unsaved changes. Save it before continuing, or discard this copy.", new Rectangle(x, y + 58, width - 48, 74), 19);
                             // Continues only when the save succeeds. Pending is cleared before it
                             // runs, so the action can set a new pending step.
-                            Button("Save and Continue", new Rectangle(x, r.Bottom - 67, 185, 40), () => { if (SaveExternal()) { var next = _pending; _pending = null; _modal = null; next?.Invoke(); _rebuild = true; } }, primary: true);
+                            Button("Save and Continue", new Rectangle(x, r.Bottom - 67, 185, 40), () => { if (SaveExternal(false)) { var next = _pending; _pending = null; _modal = null; next?.Invoke(); _rebuild = true; } }, primary: true);
                             // Discarding also deletes the recovery copy before running the
                             // deferred action.
                             Button("Discard", new Rectangle(x + 199, r.Bottom - 67, 100, 40), () => { var next = _pending; _pending = null; _modal = null; DeleteRecovery(); next?.Invoke(); _rebuild = true; }, primary: true);

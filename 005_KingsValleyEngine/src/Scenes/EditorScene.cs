@@ -253,9 +253,9 @@ public partial class EditorScene : SceneBase
             bool msx1 = RomContent.Flavor == ArtFlavor.Msx1;
             return kind switch
             {
-                EnemyKind.Belzu => $"enemy_t{(msx1 ? 3 : 2)}_07",
-                EnemyKind.Sphinx => $"enemy_t{(msx1 ? 4 : 6)}_17",
-                EnemyKind.Scorpio => "enemy_t2_00",
+                EnemyKind.Guard => $"enemy_t{(msx1 ? 3 : 2)}_07",
+                EnemyKind.Rock => $"enemy_t{(msx1 ? 4 : 6)}_17",
+                EnemyKind.GoldMummy => "enemy_t2_00",
                 _ => "enemy_t1_00",
             };
         }
@@ -358,12 +358,12 @@ public partial class EditorScene : SceneBase
 
             foreach (var coffin in coffins.Where(c => c.Position.Room == room))
             {
-                if (coffin.Kind is EnemyKind.Normal or EnemyKind.Scorpio)
+                if (coffin.Kind is EnemyKind.Mummy or EnemyKind.GoldMummy)
                 {
-                    // Normal or Scorpio: drawn as a coffin 8 px up, with a letter badge for the kind.
+                    // Mummy or gold mummy: drawn as a coffin 8 px up, with a letter badge for the kind.
                     MsxScreen.Draw(batcher, CoffinSprite(p), coffin.Position.X, coffin.Position.Y - 8);
                     if (labels)
-                        KindBadge(batcher, coffin.Kind == EnemyKind.Normal ? "M" : "G", coffin.Position.X + 11, coffin.Position.Y - 13);
+                        KindBadge(batcher, coffin.Kind == EnemyKind.Mummy ? "M" : "G", coffin.Position.X + 11, coffin.Position.Y - 13);
                 }
                 else
                 {

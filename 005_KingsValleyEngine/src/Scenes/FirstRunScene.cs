@@ -452,7 +452,8 @@ namespace KingsValley.Engine.Scenes
                     ShowDialog("EXTRACTION FAILED",
                         manifest?.Outcome == "partial"
                             ? "Graphics are incomplete. Open the extraction report for details, then try again."
-                            : "The extraction did not complete. Check that your cartridge is supported and try again.");
+                            : "The extraction did not complete. Check that your cartridge is supported and try again.",
+                        "REPORT", () => { if (AudioBootstrap.LastReportPath is { } report) ShellLauncher.Open(report); }, "OK");
                 }
                 // The flag is cleared so the next attempt cannot inherit this result.
                 _lastExtractionSucceeded = false;

@@ -1,0 +1,72 @@
+using Garmetix.MsxAudio.Extraction;
+using Garmetix.MsxGraphics.Extraction;
+using KingsValley.Core.Screens;
+using KingsValley.Engine.Assets;
+using KingsValley.Engine.Extraction;
+using KingsValley.Tests.Core;
+
+namespace KingsValley.Tests.Extraction;
+
+/// <summary>
+/// Hand-made extracted content behind the product's checks: placeholder pixels in the layout and
+/// sizes the graphics validator asks for, and a manifest naming a cartridge of the profile table.
+/// </summary>
+internal static class TestContent
+{
+    /// <summary>An MSX2 cartridge SHA-1 from the profile table.</summary>
+    public static string Msx2Sha1 =>
+        RomExtractionProfiles.FindAllByGameVariant("kings-valley-2", "msx2")[0].RomSha1[0];
+
+    /// <summary>
+    /// Writes a complete msx2 graphics generation under collectionRoot/kings-valley-2/msx2/Graphics
+    /// (every stage one walled room, every screen, block table, room table, mechanism frame and
+    /// required sprite), validates and publishes it as current, and returns its directory.
+    /// </summary>
+    public static string WriteMsx2Generation(string collectionRoot)
+    {
+        const string variant = "msx2";
+        string root = GraphicsLayout.GetRoot(collectionRoot, "kings-valley-2", variant);
+        string staging = GraphicsGenerationStore.Begin(root);
+        int stages = CartridgeVariants.StageCount(variant);
+        for (int stage = 1; stage <= stages; stage++)
+            Write($"Levels/stage{stage:00}.json", new StageJson(stage).Room(0, 0).Build());
+        var palette = Enumerable.Range(0, 16).Select(i => new ScreenColor((byte)(i * 17), (byte)(i * 17), (byte)(i * 17))).ToArray();
+        byte[] screen = ScreenAssembler.Encode(256, 212, palette, [.. Enumerable.Range(0, 256 * 212).Select(i => (byte)(i % 16))]);
+        foreach (string name in KingsValleyGraphicsProfiles.RequiredScreens(variant))
+            Write($"Screens/{name}.bin", screen);
+        for (int pyramid = 1; pyramid <= 6; pyramid++)
+        {
+            Write($"Rooms/blocks_p{pyramid}.bin", Filled(8192));
+            string mechanisms = $"Rooms/{KingsValleyGraphicsProfiles.MechanismPath(variant, pyramid, "")}";
+            for (int phase = 0; phase < 4; phase++)
+            {
+                Write($"{mechanisms}mechanism_t1_p{phase}.bin", Filled(192));
+                for (int direction = 0; direction < 2; direction++)
+                    Write($"{mechanisms}mechanism_t2_d{direction}_p{phase}.bin", Filled(192));
+            }
+            Write($"{mechanisms}mechanism_t4.bin", Filled(128));
+        }
+        foreach (string table in new[] { "murals", "decorations", "palettes", "animations" })
+            Write($"Rooms/{table}.json", "{}");
+        RomDirectExtractor.PackSprites(
+            [.. KingsValleyGraphicsProfiles.RequiredSprites(variant).Select(name => Sprite(name, 8, 8, 1))],
+            Path.Combine(staging, "Art"), "kv2", null);
+        var context = new GraphicsExtractionContext([], CartridgeVariants.Flavor(variant), Msx2Sha1, root, stages, variant);
+        return GraphicsGenerationStore.Finish(root, staging, GraphicsArtifactValidator.Validate(context, staging));
+
+        void Write(string relative, object content)
+        {
+            string path = Path.Combine(staging, relative);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            if (content is byte[] bytes) File.WriteAllBytes(path, bytes);
+            else File.WriteAllText(path, (string)content);
+        }
+    }
+
+    /// <summary>An opaque sprite whose pixels depend on the seed (seed 0 gives a transparent one).</summary>
+    public static RomDirectExtractor.DirectSprite Sprite(string name, int width, int height, int seed) =>
+        new(name, width, height, [.. Enumerable.Range(0, width * height * 4)
+            .Select(i => seed == 0 ? (byte)0 : i % 4 == 3 ? (byte)255 : (byte)(i * seed + seed))]);
+
+    private static byte[] Filled(int length) => [.. Enumerable.Repeat((byte)0x23, length)];
+}
