@@ -52,9 +52,5 @@ public static class GameNavigation
     private static GameRun FreshRun(int stage = 1)
         => RomContent.NewRun(ProfileSaveService.Load().ProgressFor(RomContent.CampaignId).HiScore, stage);
 
-    private static void Show(Nez.Scene scene)
-    {
-        Console.WriteLine($"[Navigation] -> {scene.GetType().Name}");
-        Nez.Core.Scene = scene;
-    }
+    private static void Show(Nez.Scene scene) => Nez.Core.Scene = scene;
 }

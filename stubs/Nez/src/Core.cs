@@ -64,6 +64,7 @@ public class Core : Game
                 _nextScene = null;
                 _scene?.End();
                 _scene = next;
+                Console.WriteLine("[Nez] scene: " + next.GetType().Name);
                 _scene.Begin();
             }
             _scene?.Update();
