@@ -22,14 +22,14 @@ internal static class TestContent
     /// (every stage one walled room, every screen, block table, room table, mechanism frame and
     /// required sprite), validates and publishes it as current, and returns its directory.
     /// </summary>
-    public static string WriteMsx2Generation(string collectionRoot)
+    public static string WriteMsx2Generation(string collectionRoot, IReadOnlyDictionary<int, string>? stageJson = null)
     {
         const string variant = "msx2";
         string root = GraphicsLayout.GetRoot(collectionRoot, "kings-valley-2", variant);
         string staging = GraphicsGenerationStore.Begin(root);
         int stages = CartridgeVariants.StageCount(variant);
         for (int stage = 1; stage <= stages; stage++)
-            Write($"Levels/stage{stage:00}.json", new StageJson(stage).Room(0, 0).Build());
+            Write($"Levels/stage{stage:00}.json", stageJson?.GetValueOrDefault(stage) ?? new StageJson(stage).Room(0, 0).Build());
         var palette = Enumerable.Range(0, 16).Select(i => new ScreenColor((byte)(i * 17), (byte)(i * 17), (byte)(i * 17))).ToArray();
         byte[] screen = ScreenAssembler.Encode(256, 212, palette, [.. Enumerable.Range(0, 256 * 212).Select(i => (byte)(i % 16))]);
         foreach (string name in KingsValleyGraphicsProfiles.RequiredScreens(variant))
@@ -46,10 +46,13 @@ internal static class TestContent
             }
             Write($"{mechanisms}mechanism_t4.bin", Filled(128));
         }
-        foreach (string table in new[] { "murals", "decorations", "palettes", "animations" })
+        foreach (string table in new[] { "murals", "decorations", "animations" })
             Write($"Rooms/{table}.json", "{}");
+        // Sixteen colours per pyramid, as the room builder reads them.
+        Write("Rooms/palettes.json", System.Text.Json.JsonSerializer.Serialize(Enumerable.Range(1, 6).ToDictionary(
+            p => p.ToString(), p => Enumerable.Range(0, 16).Select(i => new[] { i * 16, i * 8 + p * 20, 255 - i * 16 }))));
         RomDirectExtractor.PackSprites(
-            [.. KingsValleyGraphicsProfiles.RequiredSprites(variant).Select(name => Sprite(name, 8, 8, 1))],
+            [.. KingsValleyGraphicsProfiles.RequiredSprites(variant).Select((name, index) => Sprite(name, 8, 8, index % 200 + 1))],
             Path.Combine(staging, "Art"), "kv2", null);
         var context = new GraphicsExtractionContext([], CartridgeVariants.Flavor(variant), Msx2Sha1, root, stages, variant);
         return GraphicsGenerationStore.Finish(root, staging, GraphicsArtifactValidator.Validate(context, staging));

@@ -53,6 +53,10 @@ internal sealed class GameProcess : IDisposable
     {
         get
         {
+            // Built with --artifacts-path, the program sits beside the tests: bin/KingsValley/<configuration>.
+            var tests = new DirectoryInfo(AppContext.BaseDirectory);
+            string artifacts = Path.Combine(tests.Parent!.Parent!.FullName, "KingsValley", tests.Name);
+            if (File.Exists(Path.Combine(artifacts, "KingsValley2.dll"))) return artifacts;
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(dir.FullName, "KingsValley.sln"))) dir = dir.Parent!;
             string configuration = AppContext.BaseDirectory.Contains($"{Path.DirectorySeparatorChar}Release{Path.DirectorySeparatorChar}") ? "Release" : "Debug";
