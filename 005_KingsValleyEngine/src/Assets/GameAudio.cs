@@ -256,6 +256,9 @@ public static class GameAudio
     /// <summary>Plays one Sound Test entry — songs through the music player, sounds through the mixer.</summary>
     public static void PlaySoundTest(int id, string name, bool music)
     {
+        // The listed name is the entry's display name; the engine plays it by the id of the entry
+        // with this original id.
+        name = _host?.FindByOriginalId(id)?.Id ?? name;
         // Music entries go through PlayMusic and become the requested track, so they are replayed
         // after a host rebuild; effects are not.
         if (!music) { PlayEffect(name); return; }
