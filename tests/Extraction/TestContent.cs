@@ -14,17 +14,24 @@ namespace KingsValley.Tests.Extraction;
 internal static class TestContent
 {
     /// <summary>An MSX2 cartridge SHA-1 from the profile table.</summary>
-    public static string Msx2Sha1 =>
-        RomExtractionProfiles.FindAllByGameVariant("kings-valley-2", "msx2")[0].RomSha1[0];
+    public static string Msx2Sha1 => Sha1("msx2");
+
+    /// <summary>A cartridge SHA-1 of the variant from the profile table.</summary>
+    public static string Sha1(string variant) =>
+        RomExtractionProfiles.FindAllByGameVariant("kings-valley-2", variant)[0].RomSha1[0];
+
+    public static string WriteMsx2Generation(string collectionRoot, IReadOnlyDictionary<int, string>? stageJson = null)
+        => WriteGeneration(collectionRoot, "msx2", stageJson);
 
     /// <summary>
-    /// Writes a complete msx2 graphics generation under collectionRoot/kings-valley-2/msx2/Graphics
-    /// (every stage one walled room, every screen, block table, room table, mechanism frame and
-    /// required sprite), validates and publishes it as current, and returns its directory.
+    /// Writes a complete graphics generation of an msx2 or msx2-contest variant under
+    /// collectionRoot/kings-valley-2/&lt;variant&gt;/Graphics (every stage one walled room, every
+    /// screen, block table, room table, mechanism frame and required sprite, each sprite with its
+    /// own pixels, items also under their short names as the extraction registers them),
+    /// validates and publishes it as current, and returns its directory.
     /// </summary>
-    public static string WriteMsx2Generation(string collectionRoot, IReadOnlyDictionary<int, string>? stageJson = null)
+    public static string WriteGeneration(string collectionRoot, string variant, IReadOnlyDictionary<int, string>? stageJson = null)
     {
-        const string variant = "msx2";
         string root = GraphicsLayout.GetRoot(collectionRoot, "kings-valley-2", variant);
         string staging = GraphicsGenerationStore.Begin(root);
         int stages = CartridgeVariants.StageCount(variant);
@@ -36,7 +43,8 @@ internal static class TestContent
             Write($"Screens/{name}.bin", screen);
         for (int pyramid = 1; pyramid <= 6; pyramid++)
         {
-            Write($"Rooms/blocks_p{pyramid}.bin", Filled(8192));
+            // Block 0 (the empty mural) blank, every other block code a flat colour of its own.
+            Write($"Rooms/blocks_p{pyramid}.bin", Enumerable.Range(0, 8192).Select(i => (byte)(i < 32 ? 0 : (i / 32 % 15 + 1) * 0x11)).ToArray());
             string mechanisms = $"Rooms/{KingsValleyGraphicsProfiles.MechanismPath(variant, pyramid, "")}";
             for (int phase = 0; phase < 4; phase++)
             {
@@ -51,10 +59,12 @@ internal static class TestContent
         // Sixteen colours per pyramid, as the room builder reads them.
         Write("Rooms/palettes.json", System.Text.Json.JsonSerializer.Serialize(Enumerable.Range(1, 6).ToDictionary(
             p => p.ToString(), p => Enumerable.Range(0, 16).Select(i => new[] { i * 16, i * 8 + p * 20, 255 - i * 16 }))));
-        RomDirectExtractor.PackSprites(
-            [.. KingsValleyGraphicsProfiles.RequiredSprites(variant).Select((name, index) => Sprite(name, 8, 8, index % 200 + 1))],
+        var sprites = KingsValleyGraphicsProfiles.RequiredSprites(variant).ToList();
+        sprites.AddRange([.. sprites.Where(name => name.StartsWith("item_")).Select(name => name[5..])]);
+        RomDirectExtractor.PackSprites([.. sprites.Select((name, index) => new RomDirectExtractor.DirectSprite(name, 8, 8,
+                [.. Enumerable.Range(0, 256).Select(i => i % 4 == 3 ? (byte)255 : (byte)(i * (index % 251 + 1) + index / 251 * 101))]))],
             Path.Combine(staging, "Art"), "kv2", null);
-        var context = new GraphicsExtractionContext([], CartridgeVariants.Flavor(variant), Msx2Sha1, root, stages, variant);
+        var context = new GraphicsExtractionContext([], CartridgeVariants.Flavor(variant), Sha1(variant), root, stages, variant);
         return GraphicsGenerationStore.Finish(root, staging, GraphicsArtifactValidator.Validate(context, staging));
 
         void Write(string relative, object content)
