@@ -50,6 +50,8 @@ public sealed class CampaignSelectionScene : SceneBase
         var entity = AddEntity(new Entity("campaign-selection"));
         if (_stages)
         {
+            // The native menu draws the Contest cartridge's own screens, as after the Contest card.
+            GfxVariant.Set("msx2-contest");
             entity.AddComponent(new ContestNativeMenu(_showContestTitle));
         }
         else

@@ -554,7 +554,9 @@ public class GameScene : SceneBase
 
         // Scripted input (demo playback or KINGSVALLEY_INPUT=file).
         var script = ScriptedInput;
-        if (script != null)
+        // Demo playback ticks here; a KINGSVALLEY_INPUT script feeds the play tick below, so its
+        // clear and death are handled like a player's.
+        if (script != null && _isDemo)
         {
             // The script is indexed by the session's own tick count, so playback stays aligned
             // whatever the frame rate.
@@ -591,7 +593,11 @@ public class GameScene : SceneBase
         }
 
         PlayerInput manual;
-        if (left || right || up || down || _actionLatched)
+        if (script != null)
+        {
+            manual = script.At(_session.TickCount);
+        }
+        else if (left || right || up || down || _actionLatched)
         {
             _navigator.Cancel();
             manual = new PlayerInput(left, right, up, down, _actionLatched);
