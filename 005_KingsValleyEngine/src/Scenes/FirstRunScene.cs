@@ -101,7 +101,9 @@ namespace KingsValley.Engine.Scenes
             private System.Threading.Tasks.Task<string?>? _browseTask;
             private float _displayProgress;
 
-            public bool HasDialog => _dialog is not null;
+            // The system menu updates after the scene: the Escape that closed a dialog is not its own.
+            public bool HasDialog => _dialog is not null || _dialogClosedFrame == Time.FrameCount;
+            private uint _dialogClosedFrame;
 
             private readonly List<ScannedRomInfo> _scannedRoms = new();
             private readonly bool[]  _graphicsReady  = new bool[3];
@@ -489,6 +491,7 @@ namespace KingsValley.Engine.Scenes
                 }
                 _notice = text.Trim().ToUpperInvariant();
                 _noticeTimer = seconds;
+                Console.WriteLine("[FirstRun] notice: " + _notice);
             }
 
             /// <summary>
@@ -1157,6 +1160,7 @@ namespace KingsValley.Engine.Scenes
                 string? secondary = null, bool primarySelected = true)
             {
                 _dialog = new SetupDialog(title.ToUpperInvariant(), message.ToUpperInvariant(), primary, action, secondary);
+                Console.WriteLine($"[FirstRun] dialog: {_dialog.Title}: {_dialog.Message}");
                 _dialogPrimary = primarySelected;
             }
 
@@ -1181,6 +1185,7 @@ namespace KingsValley.Engine.Scenes
                 if (cancel)
                 {
                     _dialog = null;
+                    _dialogClosedFrame = Time.FrameCount;
                     return;
                 }
                 // Toggling needs a second button. Single-button dialogs keep the primary selected.
