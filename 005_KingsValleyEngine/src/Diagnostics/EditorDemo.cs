@@ -260,7 +260,10 @@ public static class EditorDemo
         if (!Active || !_cursorVisible || !editorVisible) return;
         if (_cursorTexture is null)
         {
-            using var stream = File.OpenRead(Path.Combine(AppContext.BaseDirectory, "Content", "cursor_hardware.png"));
+            // The cursor image is optional content, as for the game's own cursor: without it none is drawn.
+            string cursorPath = Path.Combine(AppContext.BaseDirectory, "Content", "cursor_hardware.png");
+            if (!File.Exists(cursorPath)) return;
+            using var stream = File.OpenRead(cursorPath);
             _cursorTexture = Texture2D.FromStream(device, stream);
             Color[] pixels = new Color[_cursorTexture.Width * _cursorTexture.Height];
             _cursorTexture.GetData(pixels);

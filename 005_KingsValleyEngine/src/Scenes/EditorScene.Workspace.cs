@@ -160,6 +160,7 @@ namespace KingsValley.Engine.Scenes
                                 _selectionRoom = _editor.RoomNumber;
                                 _selectionStart = startCell;
                                 _selection = new Rectangle(startCell.X, startCell.Y, 1, 1);
+                                _rebuild = true; // Copy is enabled by a selection
                             }
                         }
                     }
