@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
-using KingsValley.Tests.Program;
 
-namespace KingsValley.Tests.Setup;
+namespace KingsValley.Tests.Program;
 
 /// <summary>
 /// Runs the program and presses keys in its window as a player at the keyboard would, through the
