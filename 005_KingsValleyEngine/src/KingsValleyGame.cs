@@ -447,6 +447,7 @@ namespace KingsValley.Engine {
                 } else if (sysMenu == "load") {
                     if (Nez.Time.FrameCount == 65) SystemMenu.Select(2);
                     if (Nez.Time.FrameCount == 70) SystemMenu.Confirm();
+                    if (Nez.Time.FrameCount == 75) SystemMenu.Confirm();
                 }
             }
 

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 
 namespace KingsValley.Tests.Program;
@@ -21,12 +22,7 @@ internal sealed class Keyboard
         WaitFor("[Nez] scene: ");
         // The first frames load content (audio takes a while); a key pressed and released between two frames is lost.
         Thread.Sleep(1500);
-        // The program's own environment names its display and the key to it.
-        var environment = Directory.EnumerateDirectories("/proc").Select(dir => Read(Path.Combine(dir, "environ")).Split('\0'))
-            .First(env => env.Contains("KINGSVALLEY_USER_DATA=" + game.UserData) && env.Any(v => v.StartsWith("DISPLAY=")));
-        string Value(string name) => environment.First(v => v.StartsWith(name + "=")).Split('=', 2)[1];
-        setenv("XAUTHORITY", Value("XAUTHORITY"), 1);
-        _display = Value("DISPLAY");
+        _display = Find(game, _run).Display;
     }
 
     /// <summary>The log so far.</summary>
@@ -40,24 +36,7 @@ internal sealed class Keyboard
     }
 
     /// <summary>Presses and releases each key (X key names: "Return", "Escape", "F12", "r", ...).</summary>
-    public void Press(params string[] keys)
-    {
-        nint display = XOpenDisplay(_display);
-        Assert.NotEqual(0, display);
-        XSetIOErrorHandler(IgnoreError);
-        XSetIOErrorExitHandler(display, KeepRunning, 0);
-        foreach (string key in keys)
-        {
-            uint code = XKeysymToKeycode(display, XStringToKeysym(key));
-            foreach (int down in new[] { 1, 0 })
-            {
-                XTestFakeKeyEvent(display, code, down, 0);
-                XFlush(display);
-                Thread.Sleep(200);
-            }
-        }
-        XCloseDisplay(display);
-    }
+    public void Press(params string[] keys) => Press(_display, keys);
 
     /// <summary>Waits for the program to take its screenshot and exit.</summary>
     public GameResult Finish()
@@ -65,6 +44,45 @@ internal sealed class Keyboard
         var result = _run.Result;
         Assert.Equal(0, result.ExitCode);
         return result;
+    }
+
+    /// <summary>Presses and releases each key in turn on the display, the release sent by the server itself 90 ms later.</summary>
+    public static void Press(string displayName, params string[] keys)
+    {
+        foreach (string key in keys)
+        {
+            // One connection per key: the program, and its display with it, may end on the key.
+            nint display = XOpenDisplay(displayName);
+            Assert.NotEqual(0, display);
+            XSetIOErrorHandler(IgnoreError);
+            XSetIOErrorExitHandler(display, KeepRunning, 0);
+            uint code = XKeysymToKeycode(display, XStringToKeysym(key));
+            Assert.NotEqual(0u, code);
+            XTestFakeKeyEvent(display, code, 1, 0);
+            XTestFakeKeyEvent(display, code, 0, 90);
+            XSync(display, 0);
+            XCloseDisplay(display);
+            Thread.Sleep(200);
+        }
+    }
+
+    /// <summary>The program's process and display: the program whose environment has this run's user data and a display.</summary>
+    public static (int Process, string Display) Find(GameProcess game, Task run)
+    {
+        for (var clock = Stopwatch.StartNew(); ; Thread.Sleep(100))
+        {
+            foreach (string dir in Directory.EnumerateDirectories("/proc"))
+            {
+                if (!Read(Path.Combine(dir, "cmdline")).Contains("KingsValley2.dll")) continue;
+                string[] environment = Read(Path.Combine(dir, "environ")).Split('\0');
+                string? Value(string name) => environment.FirstOrDefault(v => v.StartsWith(name + "="))?.Split('=', 2)[1];
+                if (Value("KINGSVALLEY_USER_DATA") != game.UserData || Value("DISPLAY") is not { } display) continue;
+                // Xlib reads the key file's name from the process environment.
+                if (Value("XAUTHORITY") is { } authority) setenv("XAUTHORITY", authority, 1);
+                return (int.Parse(Path.GetFileName(dir)), display);
+            }
+            Assert.True(clock.Elapsed.TotalSeconds < 20 && !run.IsCompleted, "the program's display was not found");
+        }
     }
 
     private static string Read(string path)
@@ -88,7 +106,7 @@ internal sealed class Keyboard
     [DllImport("libc")] private static extern int setenv(string name, string value, int overwrite);
     [DllImport("libX11.so.6")] private static extern nint XOpenDisplay(string name);
     [DllImport("libX11.so.6")] private static extern int XCloseDisplay(nint display);
-    [DllImport("libX11.so.6")] private static extern int XFlush(nint display);
+    [DllImport("libX11.so.6")] private static extern int XSync(nint display, int discard);
     [DllImport("libX11.so.6")] private static extern nuint XStringToKeysym(string name);
     [DllImport("libX11.so.6")] private static extern byte XKeysymToKeycode(nint display, nuint keysym);
     [DllImport("libXtst.so.6")] private static extern int XTestFakeKeyEvent(nint display, uint keycode, int isPress, nuint delay);

@@ -37,7 +37,7 @@ public static class ScreenshotHelper
             var thumb = new Color[ThumbWidth * ThumbHeight];
             for (int py = 0; py < ThumbHeight; py++)
             {
-                int srcY = cropY + (ThumbHeight - 1 - py) * cropH / ThumbHeight; // rows are read in reverse order
+                int srcY = cropY + py * cropH / ThumbHeight; // GetBackBufferData gives the rows top-down
                 // Nearest neighbour: with cropW 768, each thumbnail pixel samples every 6th source
                 // pixel.
                 for (int px = 0; px < ThumbWidth; px++) thumb[py * ThumbWidth + px] = colors[srcY * bw + cropX + px * cropW / ThumbWidth];
