@@ -15,17 +15,23 @@ public class FormatTests
         .."EOF"u8
     ];
 
+    /// <summary>A cached patch archive holding the patch as game.ips, and its SHA-256.</summary>
+    private static (string Path, string Sha256) CachedArchive(string folder)
+    {
+        string cache = Path.Combine(folder, "patches.zip");
+        using (var zip = new ZipArchive(File.Create(cache), ZipArchiveMode.Create))
+        using (var entry = zip.CreateEntry("game.ips").Open())
+            entry.Write(Patch);
+        return (cache, Sha256(File.ReadAllBytes(cache)));
+    }
+
     [Fact]
     public async Task APatchFromAVerifiedArchiveIsApplied()
     {
         string folder = Directory.CreateTempSubdirectory("kv-patch-").FullName;
         try
         {
-            string cache = Path.Combine(folder, "patches.zip");
-            using (var zip = new ZipArchive(File.Create(cache), ZipArchiveMode.Create))
-            using (var entry = zip.CreateEntry("game.ips").Open())
-                entry.Write(Patch);
-            string archiveSha = Sha256(File.ReadAllBytes(cache));
+            var (cache, archiveSha) = CachedArchive(folder);
             // The cached archive matches its hash, so nothing is downloaded.
             var uri = new Uri("https://example.invalid/patches.zip");
 
@@ -47,11 +53,7 @@ public class FormatTests
         string folder = Directory.CreateTempSubdirectory("kv-patch-").FullName;
         try
         {
-            string cache = Path.Combine(folder, "patches.zip");
-            using (var zip = new ZipArchive(File.Create(cache), ZipArchiveMode.Create))
-            using (var entry = zip.CreateEntry("game.ips").Open())
-                entry.Write(Patch);
-            string archiveSha = Sha256(File.ReadAllBytes(cache));
+            var (cache, archiveSha) = CachedArchive(folder);
             var uri = new Uri("https://example.invalid/patches.zip");
 
             var entryError = await Assert.ThrowsAsync<InvalidDataException>(() => VerifiedPatchArchive.ReadAsync(uri, cache, archiveSha, "game.ips", new string('0', 64)));
