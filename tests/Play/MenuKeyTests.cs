@@ -45,3 +45,25 @@ public sealed class MenuKeyTests
         Assert.Contains("[Nez] scene: GameScene", keyboard.Finish().Log);
     }
 }
+
+/// <summary>Play with the mouse, clicked in the program's window.</summary>
+[Collection(ProgramCollection.Name)]
+public sealed class MouseTests
+{
+    [Fact]
+    public void ClickingTheSoftFloorWithAPickaxeWalksThereAndDigsIt()
+    {
+        using var game = new GameProcess();
+        string generation = ContentSet.Write(game, new Dictionary<int, string> { [1] = ContentSet.PitStage(1) });
+        game.Environment["KINGSVALLEY_WINDOW"] = "256x212";
+        game.Environment["KINGSVALLEY_PLAYER"] = "1,64,160,pickaxe";
+        var mouse = new Keyboard(game, "level", screenshotFrame: 600);
+        // Past the stage's opening, the soft floor two cells ahead of the player.
+        Thread.Sleep(5000);
+        mouse.Click(92, 180);
+        var dug = new Shot(mouse.Finish().Screenshot, generation);
+
+        // The player walked to the soft floor and dug it: the cell under the click shows the room behind it.
+        Assert.Equal(dug[120, 100], dug[92, 180]);
+    }
+}

@@ -38,6 +38,22 @@ internal sealed class Keyboard
     /// <summary>Presses and releases each key (X key names: "Return", "Escape", "F12", "r", ...).</summary>
     public void Press(params string[] keys) => Press(_display, keys);
 
+    /// <summary>
+    /// Clicks the left mouse button at a point of the window, which SDL centres on the 1280x1024
+    /// virtual screen (a KINGSVALLEY_WINDOW of 256x212 puts the game's pixels 1:1 at 512,406).
+    /// </summary>
+    public void Click(int windowX, int windowY, int windowWidth = 256, int windowHeight = 212)
+    {
+        nint display = XOpenDisplay(_display);
+        Assert.NotEqual(0, display);
+        XTestFakeMotionEvent(display, -1, (1280 - windowWidth) / 2 + windowX, (1024 - windowHeight) / 2 + windowY, 0);
+        XTestFakeButtonEvent(display, 1, 1, 100);
+        XTestFakeButtonEvent(display, 1, 0, 150);
+        XSync(display, 0);
+        XCloseDisplay(display);
+        Thread.Sleep(400);
+    }
+
     /// <summary>Waits for the program to take its screenshot and exit.</summary>
     public GameResult Finish()
     {
@@ -110,4 +126,6 @@ internal sealed class Keyboard
     [DllImport("libX11.so.6")] private static extern nuint XStringToKeysym(string name);
     [DllImport("libX11.so.6")] private static extern byte XKeysymToKeycode(nint display, nuint keysym);
     [DllImport("libXtst.so.6")] private static extern int XTestFakeKeyEvent(nint display, uint keycode, int isPress, nuint delay);
+    [DllImport("libXtst.so.6")] private static extern int XTestFakeMotionEvent(nint display, int screen, int x, int y, nuint delay);
+    [DllImport("libXtst.so.6")] private static extern int XTestFakeButtonEvent(nint display, uint button, int isPress, nuint delay);
 }

@@ -773,7 +773,7 @@ public class GameScene : SceneBase
         Player player = session.Player;
         ItemKind tool = player.Holding;
         // This range check relies on the ItemKind order: every tool lies between Pickaxe and
-        // SpadeAlternate.
+        // Drill.
         if (tool is < ItemKind.Pickaxe or > ItemKind.Drill)
         {
             return false;
@@ -794,8 +794,8 @@ public class GameScene : SceneBase
             int feetTileY = RoomMap.FloorDiv(player.Y);
             int torsoTileY = RoomMap.FloorDiv(player.Y + 8);
             if (cell >= 0 && cell < 32
-                && (map.Get(cell, feetTileY) == TerrainKind.Wall
-                    || map.Get(cell, torsoTileY) == TerrainKind.Wall)
+                && (map.Get(cell, feetTileY) == TerrainKind.Soft
+                    || map.Get(cell, torsoTileY) == TerrainKind.Soft)
                 && Math.Abs(tileY - feetTileY) <= 3)
             {
                 player.Facing = facing;
@@ -813,7 +813,7 @@ public class GameScene : SceneBase
                 : player.X - 8);
             if (feetTileY < 24 && cell is >= 0
                 and < 32
-                && map.Get(cell, feetTileY) == TerrainKind.Wall
+                && map.Get(cell, feetTileY) == TerrainKind.Soft
                 && (Math.Abs(tileY - feetTileY) <= 2 || Math.Abs(tileX - cell) <= 2))
             {
                 player.Facing = facing;
@@ -839,7 +839,7 @@ public class GameScene : SceneBase
                 {
                     continue;
                 }
-                if (map.Get(cx, ty) == TerrainKind.Wall)
+                if (map.Get(cx, ty) == TerrainKind.Soft)
                 {
                     target = (cx, ty);
                     break;
@@ -872,8 +872,8 @@ public class GameScene : SceneBase
             // bound of 30 keeps cx + 1 on the map.
             for (int cx = targetX; cx < 30; ++cx)
             {
-                if (map.Get(cx, targetY) == TerrainKind.Wall
-                    && map.Get(cx + 1, targetY) != TerrainKind.Wall)
+                if (map.Get(cx, targetY) == TerrainKind.Soft
+                    && map.Get(cx + 1, targetY) != TerrainKind.Soft)
                 {
                     standCandidates.Add(((cx + 1) * 8, y, Facing.Left));
                     break;
@@ -883,8 +883,8 @@ public class GameScene : SceneBase
             // bound of 2 keeps cx - 2 at zero or above.
             for (int cx = targetX; cx >= 2; --cx)
             {
-                if (map.Get(cx, targetY) == TerrainKind.Wall
-                    && map.Get(cx - 1, targetY) != TerrainKind.Wall)
+                if (map.Get(cx, targetY) == TerrainKind.Soft
+                    && map.Get(cx - 1, targetY) != TerrainKind.Soft)
                 {
                     standCandidates.Add(((cx - 2) * 8, y, Facing.Right));
                     break;
