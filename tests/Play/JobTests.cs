@@ -22,6 +22,14 @@ public sealed class JobTests
     /// <summary>The placeholder screens' colour 5 (grey 85 in the screen format's 3-bit levels), at x = 5 mod 16.</summary>
     private static readonly (int, int, int) ScreenGrey = (72, 72, 72);
 
+    /// <summary>Starts the stage as the ladder stage and plays it to its clear, saving the one frame given.</summary>
+    private static PlayResult ClearLadderStage(GameProcess game, int stage, int frame)
+    {
+        string generation = ContentSet.Write(game, new Dictionary<int, string> { [stage] = ContentSet.LadderStage(stage) });
+        game.Environment["KINGSVALLEY_LEVEL"] = stage.ToString();
+        return game.Capture(generation, "level", frame, frame, LadderScript);
+    }
+
     private static JsonNode Save(PlayResult run) => JsonNode.Parse(File.ReadAllText(run.SaveFile))!;
 
     [Fact]
@@ -142,9 +150,7 @@ public sealed class JobTests
     public void TheWorldMapFollowsStageTen()
     {
         using var game = new GameProcess();
-        string generation = ContentSet.Write(game, new Dictionary<int, string> { [10] = ContentSet.LadderStage(10) });
-        game.Environment["KINGSVALLEY_LEVEL"] = "10";
-        var run = game.Capture(generation, "level", 1400, 1400, LadderScript);
+        var run = ClearLadderStage(game, 10, 1400);
 
         Assert.True(run.Logged("[GameScene] stage 10 ", "[Nez] scene: WorldMapScene", "music 'world_map'"), run.Game.Log);
         Assert.Equal("PYRAMID 2  STAGE 1", run.Frame(1400).Text(60, 8, 18));
@@ -155,9 +161,7 @@ public sealed class JobTests
     public void TheEndingFollowsTheLastStage()
     {
         using var game = new GameProcess();
-        string generation = ContentSet.Write(game, new Dictionary<int, string> { [60] = ContentSet.LadderStage(60) });
-        game.Environment["KINGSVALLEY_LEVEL"] = "60";
-        var run = game.Capture(generation, "level", 1400, 1400, LadderScript);
+        var run = ClearLadderStage(game, 60, 1400);
 
         Assert.True(run.Logged("[GameScene] stage 60 ", "[Nez] scene: EndingScene", "music 'ending'"), run.Game.Log);
         var card = run.Frame(1400);
@@ -168,9 +172,7 @@ public sealed class JobTests
     public void ThePuzzleStageFollowsTheEnding()
     {
         using var game = new GameProcess();
-        string generation = ContentSet.Write(game, new Dictionary<int, string> { [60] = ContentSet.LadderStage(60) });
-        game.Environment["KINGSVALLEY_LEVEL"] = "60";
-        var run = game.Capture(generation, "level", 3500, 3500, LadderScript);
+        var run = ClearLadderStage(game, 60, 3500);
 
         Assert.True(run.Logged("[Nez] scene: EndingScene", "[Nez] scene: PuzzleScene"), run.Game.Log);
         // The board's cursor frame on its first cell, over the tiles.

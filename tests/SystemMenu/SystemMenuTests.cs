@@ -173,12 +173,7 @@ public sealed class SystemMenuTests
     public void LoadStateOnTheNextStartPutsTheStageBackAsSaved()
     {
         using var game = new GameProcess();
-        ContentSet.Write(game, Stages);
-        Play(game, "0-200 R");
-        game.Environment["KINGSVALLEY_SYSMENU"] = "save";
-        game.Environment["KINGSVALLEY_SCREENSHOT_FRAME"] = "90";
-        game.Run("level");
-        var saved = Slot(game, 1);
+        var saved = SavedStage(game);
 
         // A fresh start, the player standing at the stage's start: slot 1 is loaded at frame 75, then
         // saved again to slot 2 at once.
@@ -200,12 +195,7 @@ public sealed class SystemMenuTests
     public void AStateOfAnotherCampaignIsRefused()
     {
         using var game = new GameProcess();
-        ContentSet.Write(game, Stages);
-        Play(game, "0-200 R");
-        game.Environment["KINGSVALLEY_SYSMENU"] = "save";
-        game.Environment["KINGSVALLEY_SCREENSHOT_FRAME"] = "90";
-        game.Run("level");
-        var saved = Slot(game, 1);
+        var saved = SavedStage(game);
         saved["Run"]!["CampaignId"] = "contest";
         File.WriteAllText(Path.Combine(game.UserData, "savestates", "slot1.json"), saved.ToJsonString());
 
@@ -381,6 +371,17 @@ public sealed class SystemMenuTests
     }
 
     private static JsonNode SaveJson(GameProcess game) => JsonNode.Parse(File.ReadAllText(Path.Combine(game.UserData, "save.json")))!;
+
+    /// <summary>Plays the stage a little, saves it to slot 1 with the code's own script, and returns the slot.</summary>
+    private static JsonNode SavedStage(GameProcess game)
+    {
+        ContentSet.Write(game, Stages);
+        Play(game, "0-200 R");
+        game.Environment["KINGSVALLEY_SYSMENU"] = "save";
+        game.Environment["KINGSVALLEY_SCREENSHOT_FRAME"] = "90";
+        game.Run("level");
+        return Slot(game, 1);
+    }
 
     private static JsonNode Slot(GameProcess game, int slot) =>
         JsonNode.Parse(File.ReadAllText(Path.Combine(game.UserData, "savestates", $"slot{slot}.json")))!;
