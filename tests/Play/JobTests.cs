@@ -129,6 +129,19 @@ public sealed class JobTests
     }
 
     [Fact]
+    public void TheClearPagesPasswordHoldsTheStageAndRestTheRunGoesOnWith()
+    {
+        using var game = new GameProcess();
+        var run = game.Capture(ContentSet.Write(game), "level", 1200, 1340, LadderScript);
+
+        var page = run.Frame(1200);
+        string password = page.Text(92, 160, 8);
+        Assert.True(StagePassword.TryDecode(password, out int stage, out int rest), password);
+        Assert.Equal((2, 1, "01"), (stage, rest, page.Text(136, 104, 2)));
+        Assert.True(run.Logged($"[GameScene] stage 2 (pyramid 1) — password {password}"), run.Game.Log);
+    }
+
+    [Fact]
     public void DiggingThenAMummyTakeTheLivesUntilTheGameIsOver()
     {
         using var game = new GameProcess();

@@ -369,11 +369,11 @@ public sealed class RoomRenderer : RenderableComponent
         MsxScreen.Text(batcher, "REST", 96, 104);
         MsxScreen.Number(batcher, result.Rest, 2, 136, 104);
 
-        // The password is hidden only at the PlayerReady step.
+        // The password, of the next stage with the Rest shown, is hidden only at the Tail step.
         if (s.ClearStep != ExitClearStep.Tail)
         {
             MsxScreen.Text(batcher, "PASS WORD", 88, 144);
-            MsxScreen.Text(batcher, result.ClearScreenPassword, 92, 160);
+            MsxScreen.Text(batcher, result.Password, 92, 160);
         }
     }
 }
