@@ -44,6 +44,19 @@ public sealed class MenuKeyTests
         keyboard.WaitFor("[GameScene] stage 7 ");
         Assert.Contains("[Nez] scene: GameScene", keyboard.Finish().Log);
     }
+
+    [Fact]
+    public void EscapeLeavesTheSoundTestForAMainMenuThatAnswersKeys()
+    {
+        using var game = new GameProcess();
+        ContentSet.Write(game);
+        var keyboard = new Keyboard(game, "soundtest", screenshotFrame: 1500);
+        keyboard.Press("Escape");
+        keyboard.WaitFor("[Nez] scene: MainMenuScene");
+        keyboard.Press("Return", "Return");
+        keyboard.WaitFor("[Nez] scene: WorldMapScene");
+        Assert.DoesNotContain("[SystemMenu] opened", keyboard.Finish().Log);
+    }
 }
 
 /// <summary>Play with the mouse, clicked in the program's window.</summary>

@@ -87,6 +87,8 @@ public static class SystemMenu
 
     public static void Update()
     {
+        // A menu whose scene is gone (the scene moved on by itself) closes with it.
+        if (_entity != null && _entity.Scene != Nez.Core.Scene) Close();
         var game = Nez.Core.Instance;
         // While the window is inactive, no input is processed and the menu can't open.
         if (game != null && !game.IsActive) return;
@@ -226,7 +228,7 @@ public static class SystemMenu
     private static bool CanOpen()
     {
         var scene = Nez.Core.Scene;
-        if (scene is CampaignSelectionScene || scene is EditorScene) return false;
+        if (scene is CampaignSelectionScene || scene is EditorScene || scene is SoundTestScene || scene is GameOverScene) return false;
         if (Nez.Core.Scene is FirstRunScene firstRun && (firstRun.IsExtracting || firstRun.HasDialog))
             return false;
         return true;
