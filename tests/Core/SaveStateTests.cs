@@ -35,4 +35,22 @@ public class SaveStateTests
         }
         Assert.Equal(session.TickCount, restored.TickCount);
     }
+
+    [Fact]
+    public void ARockRestingInItsCellsStaysSolidInTheRestoredSession()
+    {
+        var stage = new StageJson().Room(0, 0).Start(1, 32, 160).Coffin(EnemyKind.Rock, 1, 160, 160).Load();
+        var session = new StageSession(stage);
+        Enemy? rock = null;
+        for (int tick = 0; tick < 2000 && rock == null; tick++)
+        {
+            session.Tick(PlayerInput.None);
+            rock = session.Enemies.FirstOrDefault(e => e.Kind == EnemyKind.Rock && session.Room(e.Room).Get(e.X >> 3, e.Y >> 3) == TerrainKind.Wall);
+        }
+        Assert.NotNull(rock);
+
+        var restored = new StageSession(stage);
+        restored.RestoreFrom(session.CaptureState());
+        Assert.Equal(TerrainKind.Wall, restored.Room(rock.Room).Get(rock.X >> 3, rock.Y >> 3));
+    }
 }

@@ -4327,7 +4327,7 @@ public sealed class StageSession
         }
         _goldenPulse = false;
         // This runs last, after the cells are restored. Every rock mark is cleared, then movable
-        // blocks are marked again at their restored positions.
+        // blocks and rocks holding cells are marked again at their restored positions.
         foreach (RoomMap map in _rooms.Values)
         {
             map.ClearRock();
@@ -4335,6 +4335,17 @@ public sealed class StageSession
         foreach (Enemy block in Enemies.Where(e => e.Kind == EnemyKind.MovableBlock))
         {
             MarkBlock(block, true);
+        }
+        foreach (Enemy rock in Enemies)
+        {
+            if (rock.RockCell is (int gx, int gy))
+            {
+                RoomMap rockMap = _rooms[rock.Room];
+                for (int i = 0; i < 4; i++)
+                {
+                    rockMap.SetRock(gx + (i & 1), gy + (i >> 1), true);
+                }
+            }
         }
     }
 }
