@@ -78,6 +78,8 @@ public static class RoomAssembler
                     int stripIndex = d.Shape == "pillar"
                         ? (r == 0 ? 0 : r == nativeRows - 1 ? 2 : 1) + c
                         : r * nativeColumns + c;
+                    // Cells past the end of the strip are blank and draw nothing.
+                    if (stripIndex >= d.Blocks.Length) continue;
                     int code = d.Blocks[stripIndex];
                     int destX = d.X + c * 8;
                     int destY = d.Y + r * 8;
