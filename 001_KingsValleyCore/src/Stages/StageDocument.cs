@@ -218,7 +218,7 @@ public sealed class StageDocument
         StagePoint Move(StagePoint p)=>new(room,p.X+dx,p.Y+dy);
         foreach(var item in source.Items.Where(i=>Inside(i.Position)&&Clamped(i.Position,Columns*8-16,Rows*8-16))) {var p=Move(item.Position);Items.RemoveAll(i=>SamePoint(i.Position,p));Items.Add(item with{Position=p});}
         foreach(var coffin in source.Coffins.Where(c=>Inside(c.Position)&&Clamped(c.Position,Columns*8-16,Rows*8-16))) {var p=Move(coffin.Position);Coffins.RemoveAll(c=>SamePoint(c.Position,p));Coffins.Add(coffin with{Position=p});}
-        foreach(var mechanism in source.Mechanisms.Where(m=>Inside(m.Position)&&Clamped(m.Position,Columns*8-16,Rows*8-16))) {var p=Move(mechanism.Position);Mechanisms.RemoveAll(m=>SamePoint(m.Position,p));Mechanisms.Add(mechanism with{Position=p});}
+        foreach(var mechanism in source.Mechanisms.Where(m=>Inside(m.Position)&&Clamped(m.Position,Columns*8-m.WidthCells*8,Rows*8-m.HeightCells*8))) {var p=Move(mechanism.Position);Mechanisms.RemoveAll(m=>SamePoint(m.Position,p));Mechanisms.Add(mechanism with{Position=p});}
         foreach(var s in source.SoulStones.Where(p=>Inside(p)&&Clamped(p,Columns*8-16,Rows*8-16))) {var p=Move(s);SoulStones.RemoveAll(x=>SamePoint(x,p));if(SoulStones.Count<16) SoulStones.Add(p);}
         // Only the ladder's top-left cell has to lie in the selection. The whole length must fit
         // at the destination or the ladder is skipped.
