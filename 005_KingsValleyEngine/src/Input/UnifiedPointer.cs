@@ -14,6 +14,18 @@ public static class UnifiedPointer
 {
     private static Vector2 _lastDesignPosition;
     private static bool _hasMoved;
+    private static TouchCollection _touches;
+    private static uint _touchFrame = uint.MaxValue;
+
+    private static TouchCollection GetTouches()
+    {
+        if (_touchFrame != Nez.Time.FrameCount)
+        {
+            _touches = TouchPanel.GetState();
+            _touchFrame = Nez.Time.FrameCount;
+        }
+        return _touches;
+    }
 
     /// <summary>
     /// Priority is an active touch first, then the active virtual cursor, then the mouse.
@@ -23,7 +35,7 @@ public static class UnifiedPointer
         get
         {
             // 1. Check physical touch input first
-            var touches = TouchPanel.GetState();
+            var touches = GetTouches();
             foreach (var touch in touches)
             {
                 if (touch.State == TouchLocationState.Pressed || touch.State == TouchLocationState.Moved)
@@ -96,7 +108,7 @@ public static class UnifiedPointer
             // consulted only when it is the active device.
             if (Nez.Input.LeftMouseButtonPressed) return true;
 
-            var touches = TouchPanel.GetState();
+            var touches = GetTouches();
             foreach (var touch in touches)
             {
                 if (touch.State == TouchLocationState.Pressed) return true;
@@ -118,7 +130,7 @@ public static class UnifiedPointer
         {
             if (Nez.Input.LeftMouseButtonDown) return true;
 
-            var touches = TouchPanel.GetState();
+            var touches = GetTouches();
             foreach (var touch in touches)
             {
                 if (touch.State == TouchLocationState.Pressed || touch.State == TouchLocationState.Moved)
@@ -141,7 +153,7 @@ public static class UnifiedPointer
         {
             if (Nez.Input.LeftMouseButtonReleased) return true;
 
-            var touches = TouchPanel.GetState();
+            var touches = GetTouches();
             foreach (var touch in touches)
             {
                 if (touch.State == TouchLocationState.Released) return true;
@@ -163,7 +175,7 @@ public static class UnifiedPointer
         {
             if (Nez.Input.RightMouseButtonPressed) return true;
 
-            var touches = TouchPanel.GetState();
+            var touches = GetTouches();
             // A secondary press needs at least two touches, with any one of them newly pressed.
             if (touches.Count >= 2)
             {
@@ -183,7 +195,7 @@ public static class UnifiedPointer
         {
             if (Nez.Input.RightMouseButtonDown) return true;
 
-            var touches = TouchPanel.GetState();
+            var touches = GetTouches();
             if (touches.Count >= 2)
             {
                 foreach (var touch in touches)
