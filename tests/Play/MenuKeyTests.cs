@@ -46,6 +46,21 @@ public sealed class MenuKeyTests
     }
 
     [Fact]
+    public void ACustomLevelThatCannotBeParsedOpensTheEditor()
+    {
+        using var game = new GameProcess();
+        ContentSet.Write(game);
+        string slots = Path.Combine(game.UserData, "CustomLevels");
+        Directory.CreateDirectory(slots);
+        File.WriteAllText(Path.Combine(slots, "custom_stage_01.json"), "{ not a stage");
+        game.Environment["KINGSVALLEY_MENU_PAGE"] = "select";
+        var keyboard = new Keyboard(game, "menu", screenshotFrame: 1500);
+        keyboard.Press("Down", "Down", "Down", "Return");
+        keyboard.WaitFor("[Nez] scene: EditorScene");
+        Assert.DoesNotContain("[Nez] scene: GameScene", keyboard.Finish().Log);
+    }
+
+    [Fact]
     public void EscapeLeavesTheSoundTestForAMainMenuThatAnswersKeys()
     {
         using var game = new GameProcess();

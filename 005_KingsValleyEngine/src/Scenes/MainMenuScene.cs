@@ -349,7 +349,17 @@ public class MainMenuScene : SceneBase
                     }
                     if (userLevel != null)
                     {
-                        var stage = StageLoader.Parse(File.ReadAllText(userLevel));
+                        StageDefinition stage;
+                        try
+                        {
+                            stage = StageLoader.Parse(File.ReadAllText(userLevel));
+                        }
+                        catch (System.Exception)
+                        {
+                            // A level that can't be read or parsed opens the editor instead.
+                            GameNavigation.GoTo(GameSceneId.Editor);
+                            break;
+                        }
                         // Set before starting the run so the intro uses the parsed stage.
                         GameNavigation.StageOverride = stage;
                         Start(RomContent.NewRun(
