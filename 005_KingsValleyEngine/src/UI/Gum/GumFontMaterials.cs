@@ -63,7 +63,7 @@ public static class GumFontMaterials
     private static readonly Dictionary<(Kind Kind, int Size, string Family), BitmapFont> Cache = [];
 
     /// <summary>Text instances and the material applied to each of them.</summary>
-    private static readonly List<(TextRuntime Text, Kind Kind, string Family, int Size)> Applied = [];
+    private static readonly List<(TextRuntime Text, Kind Kind, string Family, int Size, bool Bold)> Applied = [];
 
     /// <summary>
     /// Null until SetGraphicsDevice runs; Apply returns false until then.
@@ -94,7 +94,7 @@ public static class GumFontMaterials
         // Records the instance -> kind binding so that a rebuild of the menus
         // can re-apply the gradient.
         Applied.RemoveAll(a => a.Text == text);
-        Applied.Add((text, kind, family, fontSize));
+        Applied.Add((text, kind, family, fontSize, bold));
         return true;
     }
 
@@ -103,8 +103,8 @@ public static class GumFontMaterials
     /// </summary>
     public static void ReapplyAll(){
         // Iterates a snapshot because Apply removes and re-adds entries in Applied.
-        foreach (var (text, kind, family, size) in Applied.ToArray())
-            Apply(text, kind, family, size);
+        foreach (var (text, kind, family, size, bold) in Applied.ToArray())
+            Apply(text, kind, family, size, bold);
     }
 
     /// <summary>Shortcut: applies to the text instance nested under its name.</summary>
