@@ -29,9 +29,6 @@ public static class GumFonts
     private const string UiZh = "SourceHanSans SC";
 
     private const string FontsFolder = "Fonts";
-    private const string UiJaFile = FontsFolder + "/KozGoPro-Bold.ttf";
-    private const string UiKoFile = FontsFolder + "/NotoSansKR-Regular.ttf";
-    private const string UiZhFile = FontsFolder + "/SourceHanSansSC-Medium.ttf";
 
     private static bool _initialized;
 
@@ -77,7 +74,7 @@ public static class GumFonts
         Console.WriteLine("[GumFonts] Dynamic fonts registered: Raspoutine DemiBold, Berlin Sans FB Demi, Komika Axis, KozGoPro Bold, NotoSansKR, SourceHanSans SC.");
     }
 
-    /// <summary>Police d'interface Gum pour une culture — <see cref="Ui"/> par defaut, les fichiers CJK pour le japonais/coreen/chinois.</summary>
+    /// <summary>Police d'interface Gum pour une culture — <see cref="Ui"/> par defaut, les polices CJK pour le japonais/coreen/chinois.</summary>
     public static string ForCulture(string? culture)
     {
         // Null, empty or blank cultures get the default UI family.
@@ -92,11 +89,11 @@ public static class GumFonts
         var language = culture[..separator];
         // Compared ignoring case, so "JA" matches too; any other language gets Ui.
         if (string.Equals(language, "ja", StringComparison.OrdinalIgnoreCase))
-            return UiJaFile;
+            return UiJa;
         if (string.Equals(language, "ko", StringComparison.OrdinalIgnoreCase))
-            return UiKoFile;
+            return UiKo;
         if (string.Equals(language, "zh", StringComparison.OrdinalIgnoreCase))
-            return UiZhFile;
+            return UiZh;
         return Ui;
     }
 
