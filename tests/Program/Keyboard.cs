@@ -42,10 +42,16 @@ internal sealed class Keyboard
     /// Clicks the left mouse button at a point of the window, which SDL centres on the 1280x1024
     /// virtual screen (a KINGSVALLEY_WINDOW of 256x212 puts the game's pixels 1:1 at 512,406).
     /// </summary>
-    public void Click(int windowX, int windowY, int windowWidth = 256, int windowHeight = 212)
+    public void Click(int windowX, int windowY, int windowWidth = 256, int windowHeight = 212) =>
+        Click(_display, windowX, windowY, windowWidth, windowHeight);
+
+    /// <summary>Clicks as <see cref="Click(int, int, int, int)"/> does, on the display.</summary>
+    public static void Click(string displayName, int windowX, int windowY, int windowWidth = 256, int windowHeight = 212)
     {
-        nint display = XOpenDisplay(_display);
+        nint display = XOpenDisplay(displayName);
         Assert.NotEqual(0, display);
+        XSetIOErrorHandler(IgnoreError);
+        XSetIOErrorExitHandler(display, KeepRunning, 0);
         XTestFakeMotionEvent(display, -1, (1280 - windowWidth) / 2 + windowX, (1024 - windowHeight) / 2 + windowY, 0);
         XTestFakeButtonEvent(display, 1, 1, 100);
         XTestFakeButtonEvent(display, 1, 0, 150);

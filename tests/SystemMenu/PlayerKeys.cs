@@ -46,6 +46,9 @@ internal sealed class PlayerKeys
     /// <summary>Presses and releases each key in turn (X key names: Escape, Return, Up, Down, Left, Right, F11).</summary>
     public void Press(params string[] keys) => Keyboard.Press(_display, keys);
 
+    /// <summary>Clicks at a point of a window of KINGSVALLEY_WINDOW 256x212, the game's own pixels.</summary>
+    public void Click(int windowX, int windowY) => Keyboard.Click(_display, windowX, windowY);
+
     /// <summary>Waits until the log holds the text count times.</summary>
     public void WaitFor(string text, int count = 1, int seconds = 20) =>
         Assert.True(Waited(text, count, seconds), $"no '{text}' (x{count}) in the log:\n{Log}");

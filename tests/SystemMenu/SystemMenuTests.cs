@@ -248,6 +248,21 @@ public sealed class SystemMenuTests
     }
 
     [Fact]
+    public void AClickOnTheRowThePointerMovedOntoActivatesIt()
+    {
+        using var game = new GameProcess();
+        ContentSet.Write(game);
+        game.Environment["KINGSVALLEY_WINDOW"] = "256x212";
+        var result = PlayerKeys.Run(game, "menu", keys =>
+        {
+            OpenMenu(keys, "MainMenuScene");
+            // QUIT GAME, the tenth row: the pointer's move selects it, then the click activates it.
+            keys.Click(60, 120);
+        });
+        Assert.Contains("[Program] Finished", result.Log);
+    }
+
+    [Fact]
     public void ResetDataAsksAndOnYesRemovesTheExtractedDataOfEveryVariant()
     {
         using var game = new GameProcess();

@@ -277,7 +277,8 @@ public static class SystemMenu
         {
             _pointerMovedSinceKeyboard = true;
             _lastPointerPosition = pointer;
-            if (_view.Hover(pointer)) _view.HandleClickAt(pointer);
+            _view.Hover(pointer);
+            _view.HandleClickAt(pointer);
         }
     }
 
@@ -663,8 +664,20 @@ public static class SystemMenu
             return true;
         }
 
+        private int RowAt(Vector2 pointer)
+        {
+            const int x = 20;
+            const int y = 10;
+            int rowHeight = _page == MenuPage.Main ? RowHeightMain : RowHeightSlot;
+            int top = y + (_page == MenuPage.Main ? FirstRowYMain : FirstRowYSlot) - 2;
+            if (pointer.X < x + 4 || pointer.X > x + PanelWidth - 4 || pointer.Y < top) return -1;
+            int row = (int)((pointer.Y - top) / rowHeight);
+            return row < TotalRows ? row : -1;
+        }
+
         public void HandleClickAt(Vector2 pointer)
         {
+            if (RowAt(pointer) != _selected) return;
             if (_page != MenuPage.Main)
             {
                 Activate();
