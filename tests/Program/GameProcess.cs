@@ -48,7 +48,7 @@ internal sealed class GameProcess : IDisposable
         Environment["ALSOFT_DRIVERS"] = "null";
     }
 
-    /// <summary>The folder of the built program (004_part), in the configuration these tests were built in.</summary>
+    /// <summary>The folder of the built program (KingsValley), in the configuration these tests were built in.</summary>
     public static string ProgramDirectory
     {
         get
@@ -60,7 +60,7 @@ internal sealed class GameProcess : IDisposable
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(dir.FullName, "KingsValley.sln"))) dir = dir.Parent!;
             string configuration = AppContext.BaseDirectory.Contains($"{Path.DirectorySeparatorChar}Release{Path.DirectorySeparatorChar}") ? "Release" : "Debug";
-            return Path.Combine(dir.FullName, "004_part", "bin", configuration, "net10.0");
+            return Path.Combine(dir.FullName, "KingsValley", "bin", configuration, "net10.0");
         }
     }
 
