@@ -150,7 +150,7 @@ private sealed partial class Workspace : IDisposable
         {
             Box(rect, new Color(29, 43, 63));
             Box(new(rect.X, rect.Bottom - 1, rect.Width, 1), Border);
-            Label(title, new(rect.X + MaximumCustomSlots, rect.Y + 2, rect.Width - 20, rect.Height - 4),
+            Label(title, new(rect.X + 10, rect.Y + 2, rect.Width - 20, rect.Height - 4),
                 13, new(197, 215, 239));
         }
 

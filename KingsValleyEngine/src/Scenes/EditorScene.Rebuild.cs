@@ -184,14 +184,14 @@ public partial class EditorScene : SceneBase
                     for (int index = 0; index < options.Length; index++)
                     {
                         var option = options[index];
-                        var rectangle = new Rectangle(14 + (index % 2) * (width + MaximumCustomSlots), 292 + (index / 2) * cell, width, cell - 6);
+                        var rectangle = new Rectangle(14 + (index % 2) * (width + 10), 292 + (index / 2) * cell, width, cell - 6);
                         // The eraser is the option whose Tool is null. A Sub of -1 matches any
                         // sub-tool of that tool.
                         bool selected = _editor._isEraser ? option.Tool == null : option.Tool == _editor._tool && (option.Sub < 0 || option.Sub == _editor._sub[_editor._tool]);
                         Button("", rectangle, () => ChooseTool(option.Tool, option.Sub), selected, diagnosticName: "tool." + option.Name);
                         // With a 68-pixel cell the icon height is Math.Min(28, 38) = 28.
                         Icon(option.Sprite, new Rectangle(rectangle.X + rectangle.Width / 2 - 13, rectangle.Y + 4, 26, Math.Min(28, cell - 30)));
-                        Label(option.Name, new Rectangle(rectangle.X + 5, rectangle.Bottom - 25, rectangle.Width - MaximumCustomSlots, 22), 12, selected ? Gold : TextColor, true);
+                        Label(option.Name, new Rectangle(rectangle.X + 5, rectangle.Bottom - 25, rectangle.Width - 10, 22), 12, selected ? Gold : TextColor, true);
                     }
                 }
             }
