@@ -634,36 +634,17 @@ public static class SystemMenu
         /// </summary>
         public bool Hover(Vector2 pointer)
         {
-            const int x = 20;
-            const int y = 10;
-
-            if (_page == MenuPage.Main)
-            {
-                int firstRowY = y + FirstRowYMain;
-                if (pointer.X < x + 4 || pointer.X > x + PanelWidth - 4 ||
-                    pointer.Y < firstRowY - 2 || pointer.Y >= firstRowY + _mainItems.Length * RowHeightMain)
-                    return false;
-                // The main band starts 2 px above the first row and is 10 px per row. With
-                // firstRowY 28, a Y of 26 to 35 is row 0 and a Y of 36 is row 1. The divisor
-                // repeats RowHeightMain.
-                int row = (int)((pointer.Y - (firstRowY - 2)) / 10f);
-                if (row < 0 || row >= _mainItems.Length || row == _selected) return false;
-                _selected = row;
-                return true;
-            }
-
-            int firstRowYSlot = y + FirstRowYSlot;
-            if (pointer.X < x + 4 || pointer.X > x + PanelWidth - 4 ||
-                pointer.Y < firstRowYSlot - 2 || pointer.Y >= firstRowYSlot + 4 * RowHeightSlot)
-                return false;
-            // Slot rows use the same scheme with 12 px rows and a band starting at Y 31. Row 3 is
-            // the back entry.
-            int slot = (int)((pointer.Y - (firstRowYSlot - 2)) / 12f);
-            if (slot < 0 || slot >= 4 || slot == _selected) return false;
-            _selected = slot;
+            int row = RowAt(pointer);
+            if (row < 0 || row == _selected) return false;
+            _selected = row;
             return true;
         }
 
+        /// <summary>
+        /// The row under the pointer, or -1. The band starts 2 px above the first row: on the main
+        /// page (10 px rows, first row at Y 28) a Y of 26 to 35 is row 0 and 36 is row 1; slot rows
+        /// are 12 px from Y 31, and row 3 is the back entry.
+        /// </summary>
         private int RowAt(Vector2 pointer)
         {
             const int x = 20;
