@@ -89,6 +89,10 @@ internal sealed class InputHelperCursor : ICursor
     public void Activity(double currentGameTimeTotalSeconds)
     {
         var p = DesignPosition;
+        // The previous position is kept before X and Y move, so XChange and YChange give the
+        // movement since the last call.
+        _lastX = X;
+        _lastY = Y;
         // Preserve Gum's integer pixel cursor rather than passing fractional
         // touch coordinates downstream.
         X = (int)MathF.Round(DesignViewport.ToScreen(p).X);
@@ -106,8 +110,6 @@ internal sealed class InputHelperCursor : ICursor
         }
 
         _gameTime = currentGameTimeTotalSeconds;
-        _lastX = X;
-        _lastY = Y;
     }
 
     public double CurrentTime => _gameTime;
